@@ -1018,8 +1018,8 @@ namespace Valnovan
 			}
 
 			// Final username assignment
-			if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.None) {
-				// In the None format the original input is returned unchanged, even if it
+			if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.UsernameOnly) {
+				// In the UsernameOnly format the original input is returned unchanged, even if it
 				// contained a domain.
 				mappedUsername = specifiedUsername;
 			} else if (configuration.valnovanUserNameFormat == ClientBaseConfiguration.ValnovanUsernameFormat.SAM) {

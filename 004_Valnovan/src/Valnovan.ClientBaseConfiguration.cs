@@ -2,8 +2,8 @@ using System;
 using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Serialization;
-using Util;
-using Util.Serialization.Registry;
+using static Valnovan.Util;
+using static Valnovan.Util.Serialization.Registry;
 
 namespace Valnovan {
     /// <summary>

@@ -3,7 +3,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Text;
-using Util;
+using static Valnovan.Util;
 
 namespace Valnovan {
     /// <summary>

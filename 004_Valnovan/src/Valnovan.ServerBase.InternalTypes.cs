@@ -1,5 +1,5 @@
 using System;
-using Util;
+using static Valnovan.Util;
 
 namespace Valnovan {
     /// <summary>

@@ -1,0 +1,170 @@
+using System;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace Valnovan
+{
+    internal static partial class Util
+    {
+        internal static partial class Gui
+        {
+            /// <summary>
+            /// Base of objects that a window binds to: raises PropertyChanged for the property whose
+            /// setter made the change. Each setter passes its own name, which is why the setters
+            /// that call these are kept from being inlined.
+            /// </summary>
+            public class GuiBase : INotifyPropertyChanged
+            {
+                public event PropertyChangedEventHandler PropertyChanged;
+
+                protected void NotifyPropertyChanged(string propertyName)
+                {
+                    NotifyPropertyChanged(this, this.PropertyChanged, propertyName);
+                }
+
+                protected void NotifyPropertyChangedFromSetter([CallerMemberName] string propertyName = null)
+                {
+                    NotifyPropertyChanged(this, this.PropertyChanged, propertyName);
+                }
+
+                protected bool ChangePropertyFieldAndNotifyStruct<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct
+                {
+                    return ChangePropertyFieldAndNotifyStruct(this, this.PropertyChanged, ref field, value, propertyName);
+                }
+
+                protected bool ChangePropertyFieldAndNotifyObject<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : class
+                {
+                    return ChangePropertyFieldAndNotifyObject(this, this.PropertyChanged, ref field, value, propertyName);
+                }
+
+                protected bool ChangePropertyFieldAndNotifyString(ref string field, string value, [CallerMemberName] string propertyName = null)
+                {
+                    return ChangePropertyFieldAndNotifyObject(this, this.PropertyChanged, ref field, value, propertyName);
+                }
+
+                /// <summary>
+                /// Drops every PropertyChanged subscriber.
+                /// </summary>
+                protected void ClearPropertyChanged()
+                {
+                    this.PropertyChanged = null;
+                }
+
+                public static void NotifyPropertyChanged(object sender, PropertyChangedEventHandler handler, string propertyName)
+                {
+                    if (handler != null)
+                    {
+                        handler(sender, new PropertyChangedEventArgs(propertyName));
+                    }
+                }
+
+                public static void NotifyPropertyChangedFromSetter(object sender, PropertyChangedEventHandler handler, [CallerMemberName] string propertyName = null)
+                {
+                    NotifyPropertyChanged(sender, handler, propertyName);
+                }
+
+                /// <summary>
+                /// Stores the value and notifies when it differs from the field's; returns whether
+                /// it did.
+                /// </summary>
+                public static bool ChangePropertyFieldAndNotifyStruct<T>(object sender, PropertyChangedEventHandler handler, ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct
+                {
+                    if (field.Equals(value))
+                    {
+                        return false;
+                    }
+                    field = value;
+                    NotifyPropertyChanged(sender, handler, propertyName);
+                    return true;
+                }
+
+                public static bool ChangePropertyFieldAndNotifyObject<T>(object sender, PropertyChangedEventHandler handler, ref T field, T value, [CallerMemberName] string propertyName = null) where T : class
+                {
+                    if (Equals(field, value))
+                    {
+                        return false;
+                    }
+                    field = value;
+                    NotifyPropertyChanged(sender, handler, propertyName);
+                    return true;
+                }
+
+                public static bool ChangePropertyFieldAndNotifyString(object sender, PropertyChangedEventHandler handler, ref string field, string value, [CallerMemberName] string propertyName = null)
+                {
+                    return ChangePropertyFieldAndNotifyObject(sender, handler, ref field, value, propertyName);
+                }
+            }
+
+            /// <summary>
+            /// A collection that a worker thread fills while a window shows it: its change events
+            /// are raised on the thread that created it, when that thread has a synchronization
+            /// context, and on the changing thread otherwise.
+            /// </summary>
+            public class WorkerThreadObservableCollection<T> : ObservableCollection<T>
+            {
+                private readonly SynchronizationContext creatorContext = SynchronizationContext.Current;
+
+                private void RaiseOnCreatorThread(Action raise)
+                {
+                    if (this.creatorContext == null || this.creatorContext == SynchronizationContext.Current)
+                    {
+                        raise();
+                    }
+                    else
+                    {
+                        this.creatorContext.Send(state => raise(), null);
+                    }
+                }
+
+                protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+                {
+                    this.RaiseOnCreatorThread(() => base.OnCollectionChanged(e));
+                }
+
+                protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+                {
+                    this.RaiseOnCreatorThread(() => base.OnPropertyChanged(e));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A BackgroundWorker whose thread is known while it works, so it can be named, joined and
+        /// aborted.
+        /// </summary>
+        public class AbortableBackgroundWorker : BackgroundWorker
+        {
+            public string name;
+            public Thread workerThread { get; private set; }
+
+            protected override void OnDoWork(DoWorkEventArgs e)
+            {
+                this.workerThread = Thread.CurrentThread;
+                if (this.name != null && this.workerThread.Name == null)
+                {
+                    this.workerThread.Name = this.name;
+                }
+                try
+                {
+                    base.OnDoWork(e);
+                }
+                catch (ThreadAbortException)
+                {
+                    e.Cancel = true;
+                    Thread.ResetAbort();
+                }
+            }
+
+            public void Abort()
+            {
+                if (this.workerThread != null)
+                {
+                    this.workerThread.Abort();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Xunit;
+
+namespace Valnovan.Tests
+{
+    /// <summary>
+    /// Runs GrantRightsToPrivateKey.exe as a program and reads what it prints and returns.
+    /// </summary>
+    public class GrantRightsToPrivateKeyTests
+    {
+        private static int Run(out string output, params string[] args)
+        {
+            var main = typeof(Valnovan.RemoteDesktop.GrantRightsToPrivateKey).GetMethod("Main");
+            var previous = Console.Out;
+            var captured = new StringWriter();
+            Console.SetOut(captured);
+            try
+            {
+                return (int)main.Invoke(null, new object[] { args });
+            }
+            finally
+            {
+                Console.SetOut(previous);
+                output = captured.ToString();
+            }
+        }
+
+        [Fact]
+        public void WrongArgumentsPrintTheUsageAndReturnInvalidCommandLine()
+        {
+            Assert.Equal(2, Run(out string output));
+            Assert.Contains("Command line syntax:", output);
+            Assert.Equal(2, Run(out output, "CurrentUser", "My", "-x", "thing", "someuser"));
+            Assert.Contains("Command line syntax:", output);
+            Assert.Equal(2, Run(out output, "CurrentUser", "My", "-a", "someuser", "-q"));
+            Assert.Contains("Command line syntax:", output);
+        }
+
+        [Fact]
+        public void AnUnknownThumbprintFailsWithGeneralFailure()
+        {
+            Assert.Equal(3, Run(out string output, "CurrentUser", "My", "-t", "0011223344", "someuser"));
+            Assert.Contains("No certificates with key '0011223344' found.", output);
+        }
+
+        [Fact]
+        public void AllModeWalksEveryCertificateWithAKeyAndGoesOnPastFailures()
+        {
+            string subject = "CN=grant-walk-" + Guid.NewGuid().ToString("N");
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            // certmgr imports the certificate with its key, as a person would here.
+            Sh($"cd {folder} && openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /{subject} 2>/dev/null && openssl pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:pw && certmgr -add -c -p pw My c.pfx");
+            string thumbprint = new X509Certificate2(Path.Combine(folder, "c.pem")).Thumbprint;
+            try
+            {
+                Assert.Equal(0, Run(out string output, "CurrentUser", "My", "-a", "someuser", "-d"));
+                // Windows alone can change a key's rights: here each certificate with a key is
+                // reached, its failure is printed, and the walk goes on.
+                Assert.Contains("on certificate " + subject + ":", output);
+            }
+            finally
+            {
+                Sh($"certmgr -del -c My {thumbprint}");
+                Directory.Delete(folder, true);
+            }
+        }
+
+        private static void Sh(string command)
+        {
+            using (var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+        }
+    }
+}
