@@ -33,10 +33,9 @@ namespace Valnovan
                 case "HKU": case "HKEY_USERS": hive = RegistryHive.Users; break;
                 default: throw new ArgumentException(string.Format("Unknown registry hive in {0}", keyPath), "keyPath");
             }
-            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view))
-            {
-                return create ? baseKey.CreateSubKey(subkeyPath) : baseKey.OpenSubKey(subkeyPath, true);
-            }
+            // The base key is left open: under Mono, closing it closes the keys opened from it.
+            RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view);
+            return create ? baseKey.CreateSubKey(subkeyPath) : baseKey.OpenSubKey(subkeyPath, true);
         }
 
         /// <summary>
@@ -94,7 +93,9 @@ namespace Valnovan
         /// </summary>
         public static void SaveFlagsEnumAsSeparateValues<T>(T value, string keyPath, string valueName, T anyValue, T noneValue) where T : struct
         {
-            using (RegistryKey key = OpenRegistryKey(keyPath, true))
+            // The key is left open: under Mono, closing it would close the handle of a caller
+            // that has the same key open.
+            RegistryKey key = OpenRegistryKey(keyPath, true);
             using (RegistryKey flagsKey = key.CreateSubKey(valueName))
             {
                 key.DeleteValue(valueName, false);
