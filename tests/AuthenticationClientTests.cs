@@ -1,0 +1,174 @@
+using System;
+using System.Net;
+using Xunit;
+using static Valnovan.Authentication;
+
+namespace Valnovan.Tests
+{
+    /// <summary>
+    /// The client against the authentication service stand-in (stubs/auth_service.py), which
+    /// .ci/test starts with the users of stubs/users.json.
+    /// </summary>
+    public class AuthenticationClientTests
+    {
+        public const string IntegrationId = "DIXXXXXXXXXXXXXXXXXX";
+        public const string IntegrationSecret = "standinsecret";
+        public static readonly int StandInPort = int.Parse(Environment.GetEnvironmentVariable("VALNOVAN_STANDIN_PORT") ?? "18443");
+
+        internal static Configuration NewConfiguration(string secret = IntegrationSecret, int port = 0)
+        {
+            return new Configuration
+            {
+                apiHostname = "localhost", connectViaPort = port == 0 ? StandInPort : port, integrationId = IntegrationId,
+                integrationSecret = secret, agentString = "Tests", totalTimeout = 10000, getCapabilitiesTimeout = 10000
+            };
+        }
+
+        private static Client NewClient(Configuration configuration = null)
+        {
+            Client client = new Client();
+            client.Initialize(configuration ?? NewConfiguration());
+            return client;
+        }
+
+        [Fact]
+        public void EachServiceCallAnswers()
+        {
+            using (Client client = NewClient())
+            {
+                Assert.True(Math.Abs((client.GetServiceTimeUtc() - DateTime.UtcNow).TotalMinutes) < 1);
+                Assert.True(client.IsServiceLicensed());
+                Assert.Equal(1, client.GetLogo().Width);
+
+                ResultEnroll enrollment = client.EnrollUser("newuser", TimeSpan.FromHours(1));
+                Assert.Equal("newuser", enrollment.username);
+                Assert.Equal(EnrollmentStatus.Waiting, client.GetEnrollmentStatus(enrollment.valnovanUserId, enrollment.mobileEnrollmentUrl));
+
+                ResultAuthenticationCapabilities capabilities = client.GetAuthenticationCapabilities(UserIdentity.CreateUsername("alice"), ClientIpSource.None, null);
+                Assert.Equal(PreauthResult.KnownAndCanAuthenticate, capabilities.preauthResult);
+                Assert.True(capabilities.devices[0].supportsPush);
+                Assert.Equal('1', capabilities.devices[0].expectedSmsPasscodeStartingNumber);
+                Assert.Equal(PreauthResult.NotKnownAndAllowed, client.GetAuthenticationCapabilities(UserIdentity.CreateUsername("nobody"), ClientIpSource.None, null).preauthResult);
+
+                AuthenticateResult allowed = client.Authenticate(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Passcode, ClientIpSource.None, null, "123456", null);
+                Assert.True(allowed.allow);
+                Assert.Equal(AuthenticationStatus.Allow, allowed.statusType);
+
+                client.RequestSmsPasscodes(UserIdentity.CreateUsername("alice"), ClientIpSource.None, "DPALICE1");
+            }
+        }
+
+        [Fact]
+        public void AWrongSecretIsRefusedWithTheServiceError()
+        {
+            using (Client client = NewClient(NewConfiguration("wrongsecret")))
+            {
+                var failure = Assert.Throws<ValnovanMethodFailedException>(() => client.IsServiceLicensed());
+                Assert.Equal(40103UL, failure.methodErrorCode);
+            }
+        }
+
+        [Fact]
+        public void AWrongPasscodeIsDenied()
+        {
+            using (Client client = NewClient())
+            {
+                AuthenticateResult denied = client.Authenticate(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Passcode, ClientIpSource.None, null, "000000", null);
+                Assert.False(denied.allow);
+                Assert.Equal(AuthenticationStatus.Deny, denied.statusType);
+            }
+        }
+
+        [Fact]
+        public void AnAsynchronousPushWaitsAndThenAllows()
+        {
+            using (Client client = NewClient())
+            {
+                string transactionId = client.Authenticate_Start(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Push, ClientIpSource.None, "DPALICE1", null, null);
+                AuthenticateResult waiting = client.Authenticate_WaitForStatusChange(transactionId);
+                Assert.True(waiting.inProgress);
+                Assert.Equal(AuthenticationStatus.Pushed, waiting.statusType);
+                AuthenticateResult done = client.Authenticate_WaitForStatusChange(transactionId);
+                Assert.False(done.inProgress);
+                Assert.True(done.allow);
+            }
+        }
+
+        private static void WaitForState(AuthenticateTransaction transaction, AuthenticateTransaction.State state)
+        {
+            for (int i = 0; i < 200 && transaction.state != state; i++)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            Assert.Equal(state, transaction.state);
+        }
+
+        private static AuthenticateTransaction StartPush(Client client, string username)
+        {
+            AuthenticateTransaction transaction = new AuthenticateTransaction(client, UserIdentity.CreateUsername(username), ClientIpSource.None, null, null);
+            transaction.factor = AuthenticationMethod.Push;
+            transaction.targetDeviceId = "DP" + username.ToUpperInvariant() + "1";
+            return transaction;
+        }
+
+        [Fact]
+        public void ATransactionRunsFromReadyToDone()
+        {
+            using (Client client = NewClient())
+            using (AuthenticateTransaction transaction = StartPush(client, "alice"))
+            {
+                Assert.True(transaction.Wait(TimeSpan.FromSeconds(30)));
+                WaitForState(transaction, AuthenticateTransaction.State.Done);
+                Assert.True(transaction.authenticationResult.allow);
+                Assert.Equal(AuthenticationStatus.Allow, transaction.authenticationResult.statusType);
+            }
+        }
+
+        [Fact]
+        public void ADeniedTransactionWaitsForAnotherTryUntilCancelled()
+        {
+            using (Client client = NewClient())
+            using (AuthenticateTransaction transaction = StartPush(client, "dave"))
+            {
+                Assert.True(transaction.Wait(TimeSpan.FromSeconds(30)));
+                Assert.False(transaction.authenticationResult.allow);
+                Assert.Equal(AuthenticationStatus.Deny, transaction.authenticationResult.statusType);
+                WaitForState(transaction, AuthenticateTransaction.State.WaitingForAuthenticationRequest);
+                transaction.Cancel();
+                WaitForState(transaction, AuthenticateTransaction.State.Done);
+                Assert.False(transaction.authenticationResult.allow);
+            }
+        }
+
+        private static AuthenticateResult RunUnreachable(Configuration configuration)
+        {
+            using (Client client = NewClient(configuration))
+            using (AuthenticateTransaction transaction = StartPush(client, "alice"))
+            {
+                // The capabilities call fails, so the transaction ends without a second stage.
+                transaction.Wait(TimeSpan.FromSeconds(30));
+                WaitForState(transaction, AuthenticateTransaction.State.Done);
+                return transaction.authenticationResult;
+            }
+        }
+
+        [Fact]
+        public void AnUnreachableServiceFollowsTheFailPolicy()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Configuration open = NewConfiguration(port: closedPort);
+            AuthenticateResult allowed = RunUnreachable(open);
+            Assert.True(allowed.allow);
+            Assert.True(allowed.setByRemotingFailurePolicy);
+
+            Configuration secure = NewConfiguration(port: closedPort);
+            secure.failPolicy = FailSecure;
+            AuthenticateResult denied = RunUnreachable(secure);
+            Assert.False(denied.allow);
+            Assert.True(denied.setByRemotingFailurePolicy);
+        }
+    }
+}
