@@ -131,9 +131,9 @@ namespace Valnovan.Tests
             using (AuthenticateTransaction transaction = StartPush(client, "dave"))
             {
                 Assert.True(transaction.Wait(TimeSpan.FromSeconds(30)));
+                WaitForState(transaction, AuthenticateTransaction.State.WaitingForAuthenticationRequest);
                 Assert.False(transaction.authenticationResult.allow);
                 Assert.Equal(AuthenticationStatus.Deny, transaction.authenticationResult.statusType);
-                WaitForState(transaction, AuthenticateTransaction.State.WaitingForAuthenticationRequest);
                 transaction.Cancel();
                 WaitForState(transaction, AuthenticateTransaction.State.Done);
                 Assert.False(transaction.authenticationResult.allow);
