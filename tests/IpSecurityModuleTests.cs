@@ -46,7 +46,7 @@ namespace Valnovan.Tests
                 File.WriteAllText(webConfig, text);
                 applications += $" /{variant[0]}:{site}";
             }
-            Run("bash", $"{part}/example/start.sh {work}/host {Port} {RemotePort} {part}/bin/{configuration}/net48{applications}");
+            Run("bash", $"{IpSecurityModuleHost.RepositoryRoot}/serve-aspnet.sh {work}/host {Port} {RemotePort} {part}/bin/{configuration}/net48{applications}");
             for (int i = 0; i < 120 && Get(Port, "/forbidden/index.html") != 200; i++)
             {
                 System.Threading.Thread.Sleep(500);

@@ -2,7 +2,7 @@
 # Serves ASP.NET sites through nginx and fastcgi-mono-server4 on 127.0.0.1, each site's bin
 # filled with the part's build output. Two nginx servers front them: PORT passes the client's
 # own address, REMOTE_PORT hands ASP.NET the address 192.0.2.10 as a remote client's.
-# Usage: start.sh WORKDIR PORT REMOTE_PORT BIN_DIR VPATH:SITE_DIR [VPATH:SITE_DIR ...]
+# Usage: serve-aspnet.sh WORKDIR PORT REMOTE_PORT BIN_DIR VPATH:SITE_DIR [VPATH:SITE_DIR ...]
 # Stop: kill $(cat WORKDIR/*.pid)
 set -euo pipefail
 work=$(mkdir -p "$1" && cd "$1" && pwd); port=$2; remote_port=$3; bin=$4; shift 4
