@@ -1,4 +1,4 @@
-using Authentication;
+using static Valnovan.Authentication;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -7,8 +7,8 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Threading;
-using Util;
-using Util.Gui;
+using static Valnovan.Util;
+using static Valnovan.Util.Gui;
 
 namespace Valnovan.Gui
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using Authentication;
+using static Valnovan.Authentication;
 using System.Windows.Forms;
 using System.ServiceProcess;
 using Forms = System.Windows.Forms;
@@ -137,7 +137,7 @@ namespace Valnovan.Gui
 					return returnValue;
 				}
 
-				if (newConfiguration.displayMode == Util.Gui.GuiDisplayMode.Wpf)
+				if (newConfiguration.displayMode == GuiDisplayMode.New)
 				{
 					using (var wizardWindow = new AuthenticationWizardWpf(newConfiguration, client, UserIdentity.CreateUsername(iNeedAValnovanUsername), newSourceIp, newPushInfo, newServiceTrustToken))
 					{
@@ -166,7 +166,7 @@ namespace Valnovan.Gui
 						returnValue = new ShowResult(wizardWindow.dataModel, guiException);
 					}
 				}
-				else // Util.Gui.GuiDisplayMode.Forms
+				else // GuiDisplayMode.Compatible
 				{
 					Util.Logger.globalLogger.WriteLine("Using compatible GUI");
 					using (var wizardWindow = new AuthenticationWizardForms(newConfiguration, client, UserIdentity.CreateUsername(iNeedAValnovanUsername), newSourceIp, newPushInfo, newServiceTrustToken))

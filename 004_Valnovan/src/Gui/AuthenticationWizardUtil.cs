@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
 
-using Authentication;
+using static Valnovan.Authentication;
 
 namespace Valnovan.Gui
 {

@@ -1,4 +1,4 @@
-using Authentication;
+using static Valnovan.Authentication;
 using System;
 using System.Windows;
 using System.Collections.Specialized;
@@ -76,7 +76,7 @@ namespace Valnovan.Gui
 			System.Reflection.Assembly.GetAssembly(typeof(Authentication.AuthenticateTransaction)).GetReferencedAssemblies();
 			System.Reflection.Assembly.GetAssembly(typeof(Authentication.Configuration)).GetReferencedAssemblies();
 			System.Reflection.Assembly.GetAssembly(typeof(Authentication.Client)).GetReferencedAssemblies();
-			System.Reflection.Assembly.GetAssembly(typeof(Util.ClientBaseConfiguration)).GetReferencedAssemblies();
+			System.Reflection.Assembly.GetAssembly(typeof(ClientBaseConfiguration)).GetReferencedAssemblies();
 		}
 		#endregion
 #endregion

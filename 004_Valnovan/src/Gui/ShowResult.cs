@@ -1,4 +1,4 @@
-using Authentication;
+using static Valnovan.Authentication;
 using System;
 
 namespace Valnovan.Gui

@@ -3,7 +3,9 @@ using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace Valnovan
 {
@@ -11,6 +13,79 @@ namespace Valnovan
     {
         internal static partial class Gui
         {
+            /// <summary>
+            /// The GUITHREADINFO of user32: the windows of a GUI thread.
+            /// </summary>
+            [StructLayout(LayoutKind.Sequential)]
+            public struct GuiThreadInfo
+            {
+                public int cbSize;
+                public int flags;
+                public IntPtr activeWindowHandle;
+                public IntPtr focusWindowHandle;
+                public IntPtr captureWindowHandle;
+                public IntPtr menuOwnerWindowHandle;
+                public IntPtr moveSizeWindowHandle;
+                public IntPtr caretWindowHandle;
+                public System.Drawing.Rectangle caretRectangle;
+
+                /// <summary>
+                /// An empty one with its size set, as GetGUIThreadInfo requires.
+                /// </summary>
+                public static GuiThreadInfo Create()
+                {
+                    return new GuiThreadInfo { cbSize = Marshal.SizeOf(typeof(GuiThreadInfo)) };
+                }
+            }
+
+            [DllImport("user32.dll", SetLastError = true)]
+            private static extern bool GetGUIThreadInfo(uint threadId, ref GuiThreadInfo info);
+
+            /// <summary>
+            /// The windows of the foreground GUI thread. Where user32 is missing, the active
+            /// window is the active Windows Forms form of this process.
+            /// </summary>
+            public static void GetCurrentWindowInfo(out GuiThreadInfo info)
+            {
+                info = GuiThreadInfo.Create();
+                try
+                {
+                    GetGUIThreadInfo(0, ref info);
+                }
+                catch (DllNotFoundException)
+                {
+                    Form active = Form.ActiveForm;
+                    info.activeWindowHandle = active == null ? IntPtr.Zero : active.Handle;
+                }
+            }
+
+            /// <summary>
+            /// Wraps a window handle as an owner for Windows Forms.
+            /// </summary>
+            public class FormsWindowHandleWrapper : IWin32Window
+            {
+                public FormsWindowHandleWrapper(IntPtr handle)
+                {
+                    this.Handle = handle;
+                }
+
+                public IntPtr Handle { get; private set; }
+            }
+
+            /// <summary>
+            /// A message box owned by the active window, when there is one.
+            /// </summary>
+            public static DialogResult ShowMessageBoxOverActiveWindow(string text, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None, MessageBoxDefaultButton defaultButton = MessageBoxDefaultButton.Button1)
+            {
+                GuiThreadInfo info;
+                GetCurrentWindowInfo(out info);
+                if (info.activeWindowHandle == IntPtr.Zero)
+                {
+                    return MessageBox.Show(text, caption, buttons, icon, defaultButton);
+                }
+                return MessageBox.Show(new FormsWindowHandleWrapper(info.activeWindowHandle), text, caption, buttons, icon, defaultButton);
+            }
+
             /// <summary>
             /// Base of objects that a window binds to: raises PropertyChanged for the property whose
             /// setter made the change. Each setter passes its own name, which is why the setters

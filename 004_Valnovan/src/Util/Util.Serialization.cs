@@ -1,12 +1,51 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Xml;
 
 namespace Valnovan
 {
     internal static partial class Util
     {
+        /// <summary>
+        /// The object as DataContractSerializer XML; returns the failure, or null.
+        /// </summary>
+        public static Exception SafeDataContractSerializerSerialize<T>(T source, out string serialized)
+        {
+            string text = null;
+            Exception failure = DoNothrow(() =>
+            {
+                using (StringWriter writer = new StringWriter())
+                using (XmlWriter xml = XmlWriter.Create(writer, new XmlWriterSettings { Indent = true }))
+                {
+                    new DataContractSerializer(typeof(T)).WriteObject(xml, source);
+                    xml.Flush();
+                    text = writer.ToString();
+                }
+            });
+            serialized = text;
+            return failure;
+        }
+
+        /// <summary>
+        /// Reads what SafeDataContractSerializerSerialize wrote; returns the failure, or null.
+        /// </summary>
+        public static Exception SafeDataContractSerializerDeserialize<T>(string serialized, out T value)
+        {
+            T result = default(T);
+            Exception failure = DoNothrow(() =>
+            {
+                using (XmlReader xml = XmlReader.Create(new StringReader(serialized)))
+                {
+                    result = (T)new DataContractSerializer(typeof(T)).ReadObject(xml);
+                }
+            });
+            value = result;
+            return failure;
+        }
+
         internal static partial class Serialization
         {
             /// <summary>
