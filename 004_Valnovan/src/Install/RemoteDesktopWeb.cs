@@ -257,11 +257,11 @@ namespace Valnovan.Install
                 // method but it may still have use so we'll leave it alone for now.
                 if (enableStandardLogging)
                 {
-                    IisUtil.SetTraceSwitch(systemDiagnosticsSection, "value", "4");
+                    IisUtil.SetTraceSwitch(systemDiagnosticsSection, Trace_Switch_Name_RDWeb, "4");
                 }
                 else
                 {
-                    IisUtil.SetTraceSwitch(systemDiagnosticsSection, "value", null);
+                    IisUtil.SetTraceSwitch(systemDiagnosticsSection, Trace_Switch_Name_RDWeb, null);
                 }
                 // Autoflush follows the standard flag, so trace output reaches the file without
                 // waiting for a flush. It is switched off again when logging is disabled.

@@ -3,7 +3,7 @@ using System.Security;
 using System.Security.Permissions;
 using System.Security.Principal;
 
-using Util.Serialization;
+using static Valnovan.Util.Serialization;
 
 namespace Valnovan.Install
 {
@@ -172,13 +172,13 @@ namespace Valnovan.Install
             // value means FailOpen, and zero means FailSecure.
             if (MsiBooleanToBoolean(
                 actionArguments[4],
-                "failopen", currSettings.failPolicy == Valnovan.WindowsLogon.Authentication.FailOpen))
+                "failopen", currSettings.failPolicy == Valnovan.Authentication.FailOpen))
             {
-                currSettings.failPolicy = Valnovan.WindowsLogon.Authentication.FailOpen;
+                currSettings.failPolicy = Valnovan.Authentication.FailOpen;
             }
             else
             {
-                currSettings.failPolicy = Valnovan.WindowsLogon.Authentication.FailSecure;
+                currSettings.failPolicy = Valnovan.Authentication.FailSecure;
             }
 
             currSettings.rdpOnly = MsiBooleanToBoolean(

@@ -129,5 +129,10 @@ namespace Valnovan
         {
             return string.Equals(text, other, StringComparison.OrdinalIgnoreCase);
         }
+
+        public static bool StaticEqualsNoCase(string text, string other)
+        {
+            return text.EqualsNoCase(other);
+        }
     }
 }

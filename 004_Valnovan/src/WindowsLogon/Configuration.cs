@@ -1,7 +1,8 @@
 using System;
 using System.Runtime.Serialization;
 using Valnovan.Gui;
-using Util.Serialization.Registry;
+using static Valnovan.Util.Serialization;
+using static Valnovan.Util.Serialization.Registry;
 
 namespace Valnovan.WindowsLogon
 {
