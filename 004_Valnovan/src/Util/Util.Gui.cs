@@ -42,8 +42,8 @@ namespace Valnovan
             private static extern bool GetGUIThreadInfo(uint threadId, ref GuiThreadInfo info);
 
             /// <summary>
-            /// The windows of the foreground GUI thread. Where user32 is missing, the active
-            /// window is the active Windows Forms form of this process.
+            /// The windows of the foreground GUI thread. Where user32 is missing or lacks the call
+            /// (as under Mono), the active window is the active Windows Forms form of this process.
             /// </summary>
             public static void GetCurrentWindowInfo(out GuiThreadInfo info)
             {
@@ -52,7 +52,7 @@ namespace Valnovan
                 {
                     GetGUIThreadInfo(0, ref info);
                 }
-                catch (DllNotFoundException)
+                catch (Exception missing) when (missing is DllNotFoundException || missing is EntryPointNotFoundException)
                 {
                     Form active = Form.ActiveForm;
                     info.activeWindowHandle = active == null ? IntPtr.Zero : active.Handle;

@@ -4,13 +4,11 @@ using System.Net;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows;
-using Authentication;
+using static Valnovan.Authentication;
 using Valnovan.Gui;
-using Util;
-using Util.Logger;
-using Util.ProcessExtensions;
-using Util.Serialization.Registry;
-using Util.VersionExtensions;
+using static Valnovan.Util;
+using static Valnovan.Util.Logger;
+using static Valnovan.Util.Serialization;
 
 namespace Valnovan.WindowsLogon
 {
@@ -139,7 +137,7 @@ namespace Valnovan.WindowsLogon
                     // mode is never overridden, only Automatic.
                     if (configuration.useNewGuiOnOldWindowsClient == false)
                     {
-                        if (configuration.displayMode == GuiDisplayMode.Automatic)
+                        if (configuration.displayMode == GuiDisplayMode.New)
                         {
                             configuration.displayMode = GuiDisplayMode.Compatible;
                             globalLogger.WriteLine("Detected old Windows client, using compatible GUI instead");
@@ -147,7 +145,7 @@ namespace Valnovan.WindowsLogon
                     }
                     else
                     {
-                        if (configuration.displayMode == GuiDisplayMode.Automatic)
+                        if (configuration.displayMode == GuiDisplayMode.New)
                         {
                             globalLogger.WriteLine("Detected old Windows client but using new GUI (may see GUI display delay)");
                         }
