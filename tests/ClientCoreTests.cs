@@ -56,6 +56,13 @@ namespace Valnovan.Tests
             }
         }
 
+        [Fact]
+        public void TheSettingsClassesOwnRoundTripsRun()
+        {
+            Gui.Configuration.UnitTest();
+            WindowsLogon.Configuration.UnitTest();
+        }
+
         [Theory]
         [InlineData("UsernameOnly", "corp\\bob", null, "corp\\bob")]
         [InlineData("SAM", "bob@corp", null, "corp\\bob")]
