@@ -21,7 +21,6 @@ namespace Valnovan.Tests
         public IpSecurityModuleHost()
         {
             string part = Path.Combine(RepositoryRoot, "001_ValnovanIisIpSecurityModule");
-            string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
             string applications = "";
             // Each copy: its name, then text of the Web.config and what replaces it.
             foreach (var variant in new[]
@@ -46,8 +45,18 @@ namespace Valnovan.Tests
                 File.WriteAllText(webConfig, text);
                 applications += $" /{variant[0]}:{site}";
             }
-            Run("bash", $"{IpSecurityModuleHost.RepositoryRoot}/serve-aspnet.sh {work}/host {Port} {RemotePort} {part}/bin/{configuration}/net48{applications}");
-            for (int i = 0; i < 120 && Get(Port, "/forbidden/index.html") != 200; i++)
+            Serve($"{work}/host", Port, RemotePort, part, applications, "/forbidden/index.html");
+        }
+
+        /// <summary>
+        /// Serves the applications with the part's build output (of this build's configuration)
+        /// through serve-aspnet.sh, and waits until readyPath answers.
+        /// </summary>
+        public static void Serve(string workFolder, int port, int remotePort, string part, string applications, string readyPath)
+        {
+            string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
+            Run("bash", $"{RepositoryRoot}/serve-aspnet.sh {workFolder} {port} {remotePort} {part}/bin/{configuration}/net48{applications}");
+            for (int i = 0; i < 120 && Get(port, readyPath) != 200; i++)
             {
                 System.Threading.Thread.Sleep(500);
             }

@@ -20,12 +20,7 @@ namespace Valnovan.Tests
         public RemoteDesktopSignOnHost()
         {
             string part = Path.Combine(IpSecurityModuleHost.RepositoryRoot, "002_ValnovanRemoteDesktop");
-            string configuration = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)).Parent.Name;
-            IpSecurityModuleHost.Run("bash", $"{IpSecurityModuleHost.RepositoryRoot}/serve-aspnet.sh {work} {Port} {Port + 1} {part}/bin/{configuration}/net48 /:{part}/example/site");
-            for (int i = 0; i < 120 && IpSecurityModuleHost.Get(Port, "/Login.aspx") != 200; i++)
-            {
-                System.Threading.Thread.Sleep(500);
-            }
+            IpSecurityModuleHost.Serve(work, Port, Port + 1, part, $" /:{part}/example/site", "/Login.aspx");
         }
 
         public void Dispose()
