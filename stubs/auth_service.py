@@ -11,7 +11,8 @@ signed call the way ClientBase signs it, and answers from a small users file:
                                       "capabilities": ["push", "phone", "sms"], "sms_nextcode": "1",
                                       "answer": "allow" | "deny" | "fraud" | "timeout"}]}}}
 
-Users missing from the file get "enroll" from preauth. Start:
+Users missing from the file get "enroll" from preauth. A device that answers "timeout" is one
+whose user never answers: its final status comes only after UNANSWERED_SECONDS. Start:
     python3 stubs/auth_service.py --port 8443 --cert CERT.pem --key KEY.pem \
         --ikey IKEY --skey SKEY --users stubs/users.json
 """
@@ -27,6 +28,8 @@ import time
 import uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qsl, quote, urlsplit
+
+UNANSWERED_SECONDS = 5
 
 
 def canonical_parameters(pairs):
@@ -122,8 +125,6 @@ class Service:
         factor = params.get("factor")
         if user is None or factor is None:
             return fail(400, 40002, "Invalid request parameters")
-        if factor == "sms":
-            return ok({"result": "deny", "status": "sent", "status_msg": "New SMS passcodes sent."})
         if factor == "passcode":
             if params.get("passcode") in user.get("passcodes", []):
                 outcome = ("allow", "allow", "Success. Logging you in...")
@@ -134,8 +135,10 @@ class Service:
             devices = user.get("devices", [])
             device = devices[0] if params.get("device") == "auto" and devices else \
                 next((d for d in devices if d["device"] == params.get("device")), None)
-            if device is None:
+            if device is None or (factor == "sms" and "sms" not in device.get("capabilities", [])):
                 return fail(400, 40002, "Invalid request parameters")
+            if factor == "sms":
+                return ok({"result": "deny", "status": "sent", "status_msg": "New SMS passcodes sent."})
             answer = device.get("answer", "allow")
             outcome = ("allow" if answer == "allow" else "deny", answer,
                        "Success. Logging you in..." if answer == "allow" else "Login request " + answer)
@@ -145,7 +148,7 @@ class Service:
             with self.lock:
                 self.transactions[txid] = {"waiting": waiting, "outcome": outcome, "polled": False}
             return ok({"txid": txid})
-        return ok({"result": outcome[0], "status": outcome[1], "status_msg": outcome[2]})
+        return final_answer(outcome)
 
     def auth_status(self, params):
         with self.lock:
@@ -156,8 +159,14 @@ class Service:
             transaction["polled"] = True
         if first:
             return ok({"result": "waiting", "status": transaction["waiting"], "status_msg": "Waiting..."})
-        result, status, message = transaction["outcome"]
-        return ok({"result": result, "status": status, "status_msg": message})
+        return final_answer(transaction["outcome"])
+
+
+def final_answer(outcome):
+    """The outcome (result, status, message) of an authentication, once its user has answered."""
+    if outcome[1] == "timeout":
+        time.sleep(UNANSWERED_SECONDS)
+    return ok({"result": outcome[0], "status": outcome[1], "status_msg": outcome[2]})
 
 
 def ok(response):

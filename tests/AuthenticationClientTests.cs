@@ -54,7 +54,10 @@ namespace Valnovan.Tests
                 Assert.True(allowed.allow);
                 Assert.Equal(AuthenticationStatus.Allow, allowed.statusType);
 
-                client.RequestSmsPasscodes(UserIdentity.CreateUsername("alice"), ClientIpSource.None, "DPALICE1");
+                Assert.True(client.RequestSmsPasscodesNoThrow(UserIdentity.CreateUsername("alice"), ClientIpSource.None, "DPALICE1").succeeded);
+                // Dave's phone takes no text messages.
+                Exception refused = client.RequestSmsPasscodesNoThrow(UserIdentity.CreateUsername("dave"), ClientIpSource.None, "DPDAVE1").error;
+                Assert.Equal(40002UL, Assert.IsType<ValnovanMethodFailedException>(refused).methodErrorCode);
             }
         }
 
@@ -76,21 +79,6 @@ namespace Valnovan.Tests
                 AuthenticateResult denied = client.Authenticate(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Passcode, ClientIpSource.None, null, "000000", null);
                 Assert.False(denied.allow);
                 Assert.Equal(AuthenticationStatus.Deny, denied.statusType);
-            }
-        }
-
-        [Fact]
-        public void AnAsynchronousPushWaitsAndThenAllows()
-        {
-            using (Client client = NewClient())
-            {
-                string transactionId = client.Authenticate_Start(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Push, ClientIpSource.None, "DPALICE1", null, null);
-                AuthenticateResult waiting = client.Authenticate_WaitForStatusChange(transactionId);
-                Assert.True(waiting.inProgress);
-                Assert.Equal(AuthenticationStatus.Pushed, waiting.statusType);
-                AuthenticateResult done = client.Authenticate_WaitForStatusChange(transactionId);
-                Assert.False(done.inProgress);
-                Assert.True(done.allow);
             }
         }
 
@@ -117,10 +105,45 @@ namespace Valnovan.Tests
             using (Client client = NewClient())
             using (AuthenticateTransaction transaction = StartPush(client, "alice"))
             {
+                // The status that a caller woken by the end of inProgress reads.
+                AuthenticationStatus? statusWhenDone = null;
+                transaction.authenticationResult.PropertyChanged += (sender, args) =>
+                {
+                    if (args.PropertyName == "inProgress" && !transaction.authenticationResult.inProgress)
+                    {
+                        statusWhenDone = transaction.authenticationResult.statusType;
+                    }
+                };
                 Assert.True(transaction.Wait(TimeSpan.FromSeconds(30)));
                 WaitForState(transaction, AuthenticateTransaction.State.Done);
+                Assert.Equal(AuthenticationStatus.Allow, statusWhenDone);
                 Assert.True(transaction.authenticationResult.allow);
-                Assert.Equal(AuthenticationStatus.Allow, transaction.authenticationResult.statusType);
+                Assert.True(transaction.authenticationStatusUpdates[0].inProgress);
+                Assert.Equal(AuthenticationStatus.Pushed, transaction.authenticationStatusUpdates[0].statusType);
+            }
+        }
+
+        [Fact]
+        public void CancelEndsTheWorkerThatWaitsForTheStatus()
+        {
+            using (Client client = NewClient())
+            using (AuthenticateTransaction transaction = StartPush(client, "erin"))
+            {
+                // Erin never answers, so the worker waits on the status until the cancel.
+                transaction.cancelStopsCurrentAuthenticationBeforeDone = false;
+                transaction.StartGetCapabilities();
+                WaitForState(transaction, AuthenticateTransaction.State.WaitingForAuthenticationRequest);
+                transaction.StartAuthentication();
+                for (int i = 0; i < 200 && transaction.authenticationResult.statusType != AuthenticationStatus.Pushed; i++)
+                {
+                    System.Threading.Thread.Sleep(50);
+                }
+                Assert.Equal(AuthenticationStatus.Pushed, transaction.authenticationResult.statusType);
+                var worker = (Util.AbortableBackgroundWorker)typeof(AuthenticateTransaction).GetField("workerThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(transaction);
+                transaction.Cancel();
+                Assert.True(worker.workerThread.Join(TimeSpan.FromSeconds(30)));
+                Assert.Equal(AuthenticateTransaction.State.Done, transaction.state);
+                Assert.False(transaction.authenticationResult.allow);
             }
         }
 

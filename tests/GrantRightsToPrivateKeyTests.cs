@@ -11,20 +11,20 @@ namespace Valnovan.Tests
     /// </summary>
     public class GrantRightsToPrivateKeyTests
     {
+        // A process of its own: Mono keeps a store's certificates once a process has read them.
         private static int Run(out string output, params string[] args)
         {
-            var main = typeof(Valnovan.RemoteDesktop.GrantRightsToPrivateKey).GetMethod("Main");
-            var previous = Console.Out;
-            var captured = new StringWriter();
-            Console.SetOut(captured);
-            try
+            string program = typeof(Valnovan.RemoteDesktop.GrantRightsToPrivateKey).Assembly.Location;
+            return Start("mono", "\"" + program + "\" " + string.Join(" ", args), out output);
+        }
+
+        private static int Start(string file, string arguments, out string output)
+        {
+            using (var process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
-                return (int)main.Invoke(null, new object[] { args });
-            }
-            finally
-            {
-                Console.SetOut(previous);
-                output = captured.ToString();
+                output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return process.ExitCode;
             }
         }
 
@@ -54,7 +54,7 @@ namespace Valnovan.Tests
             Directory.CreateDirectory(folder);
             // certmgr imports the certificate with its key, as a person would here.
             Sh($"cd {folder} && openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /{subject} 2>/dev/null && openssl pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:pw && certmgr -add -c -p pw My c.pfx");
-            string thumbprint = new X509Certificate2(Path.Combine(folder, "c.pem")).Thumbprint;
+            var certificate = new X509Certificate2(Path.Combine(folder, "c.pem"));
             try
             {
                 Assert.Equal(0, Run(out string output, "CurrentUser", "My", "-a", "someuser", "-d"));
@@ -64,19 +64,18 @@ namespace Valnovan.Tests
             }
             finally
             {
-                Sh($"certmgr -del -c My {thumbprint}");
+                using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(certificate);
+                }
                 Directory.Delete(folder, true);
             }
         }
 
         private static void Sh(string command)
         {
-            using (var process = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + command + "\"") { UseShellExecute = false, RedirectStandardOutput = true }))
-            {
-                process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                Assert.Equal(0, process.ExitCode);
-            }
+            Assert.Equal(0, Start("/bin/sh", "-c \"" + command + "\"", out string output));
         }
     }
 }

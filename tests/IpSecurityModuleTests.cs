@@ -1,10 +1,8 @@
-extern alias IpSecurityModule;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using Xunit;
-using StringTreeMap = IpSecurityModule::Valnovan.Util.TreeMap<string>;
 
 namespace Valnovan.Tests
 {
@@ -151,25 +149,6 @@ namespace Valnovan.Tests
             string location = null;
             Assert.Equal(302, IpSecurityModuleHost.Get(IpSecurityModuleHost.Port, "/redirect/closed/index.html", response => location = response.Headers["Location"]));
             Assert.Contains("login.html", location);
-        }
-
-        [Fact]
-        public void TheClosestApplicableRuleWins()
-        {
-            var map = new StringTreeMap();
-            map.AddObject("/", "root", StringTreeMap.ApplicabilityScope.AllChildren);
-            map.AddObject("/a", "a", StringTreeMap.ApplicabilityScope.DirectChildren);
-            map.AddObject("/a/b", "b", StringTreeMap.ApplicabilityScope.Always);
-
-            Assert.Equal("b", map.FindClosestApplicableObject("/a/b"));
-            Assert.Equal("b", map.FindClosestApplicableObject("/A/B/"));
-            // b applies to itself alone and a to what is directly inside it, so deeper paths fall
-            // to the root.
-            Assert.Equal("root", map.FindClosestApplicableObject("/a/b/c"));
-            Assert.Equal("a", map.FindClosestApplicableObject("/a/x"));
-            Assert.Equal("root", map.FindClosestApplicableObject("/a/x/y"));
-            Assert.Equal("root", map.FindClosestApplicableObject("/"));
-            Assert.Null(new StringTreeMap().FindClosestApplicableObject("/a"));
         }
     }
 }

@@ -1045,12 +1045,12 @@ namespace Valnovan
                 {
                     this.authenticationResult.allow = newAuthenticationResult.allow;
                     this.authenticationResult.failureException = newAuthenticationResult.failureException;
-                    this.authenticationResult.inProgress = newAuthenticationResult.inProgress;
                     this.authenticationResult.serviceTrustToken = newAuthenticationResult.serviceTrustToken;
                     this.authenticationResult.setByRemotingFailurePolicy = newAuthenticationResult.setByRemotingFailurePolicy;
                     this.authenticationResult.statusDescription = newAuthenticationResult.statusDescription;
                     this.authenticationResult.statusType = newAuthenticationResult.statusType;
                     this.authenticationResult.timestamp = newAuthenticationResult.timestamp;
+                    this.authenticationResult.inProgress = newAuthenticationResult.inProgress;
                     this.authenticationStatusUpdates.Add(newAuthenticationResult);
                 }
             }

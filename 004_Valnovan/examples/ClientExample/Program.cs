@@ -37,8 +37,8 @@ internal static class Program
             ResultAuthenticationCapabilities capabilities = client.GetAuthenticationCapabilities(user, ClientIpSource.None, null);
             Console.WriteLine("preauth:       {0} ({1}), {2} device(s)", capabilities.preauthResult, capabilities.statusMessage, capabilities.devices == null ? 0 : capabilities.devices.Length);
             Print("auth push:    ", client.Authenticate(user, AuthenticationMethod.Push, ClientIpSource.None, deviceId, null, null));
-            client.RequestSmsPasscodes(user, ClientIpSource.None, deviceId);
-            Console.WriteLine("auth sms:      passcodes sent to {0}", deviceId);
+            Result<bool> sms = client.RequestSmsPasscodesNoThrow(user, ClientIpSource.None, deviceId);
+            Console.WriteLine("auth sms:      {0}", sms.succeeded ? "passcodes sent to " + deviceId : "failed, " + sms.error.Message);
             string transactionId = client.Authenticate_Start(user, AuthenticationMethod.Push, ClientIpSource.None, deviceId, null, null);
             Console.WriteLine("auth async:    txid {0}", transactionId);
             Print("auth_status:  ", client.Authenticate_WaitForStatusChange(transactionId));

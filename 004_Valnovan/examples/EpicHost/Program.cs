@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using Epic.Core.Authentication;
 using Epic.Core.Authentication.AuthenticationCommon;
 using Epic.Core.Authentication.AuthenticationInterfaces;
@@ -20,18 +18,7 @@ internal static class Program
     private static void Main(string[] args)
     {
         string username = args.Length > 0 ? args[0] : "alice";
-        // There is no COM here: the class is found by its ProgId among the assembly's types, less
-        // those that cannot load (the WPF ones, under Mono).
-        Type[] types;
-        try
-        {
-            types = typeof(IAuthenticationNET).Assembly.GetTypes();
-        }
-        catch (ReflectionTypeLoadException partlyLoaded)
-        {
-            types = partlyLoaded.Types.Where(type => type != null).ToArray();
-        }
-        Type deviceType = types.First(type => type.GetCustomAttribute<ProgIdAttribute>()?.Value == DeviceProgId);
+        Type deviceType = ProgIdClass.Find(typeof(IAuthenticationNET).Assembly, DeviceProgId);
         IAuthenticationNET device = (IAuthenticationNET)Activator.CreateInstance(deviceType);
         Console.WriteLine("created:        {0}", deviceType.FullName);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 namespace Valnovan
 {
@@ -8,9 +7,9 @@ namespace Valnovan
         internal static class COM
         {
             /// <summary>
-            /// Removes the class's COM registration (its CLSID and ProgId keys) from the other
-            /// registry view: the 32-bit one from a 64-bit process, and the reverse. A 32-bit
-            /// system has no other view.
+            /// Removes the class's CLSID key from the other registry view: the 32-bit one from a
+            /// 64-bit process, and the reverse. The ProgId key is shared by both views and stays.
+            /// A 32-bit system has no other view.
             /// </summary>
             public static void RemoveOtherComRegistrationVersions(Type comClass)
             {
@@ -20,11 +19,6 @@ namespace Valnovan
                 }
                 string otherView = Environment.Is64BitProcess ? @"HKLM32\SOFTWARE\Classes\" : @"HKLM64\SOFTWARE\Classes\";
                 DeleteRegistryKey(otherView + @"CLSID\" + comClass.GUID.ToString("B").ToUpperInvariant());
-                string progId = Marshal.GenerateProgIdForType(comClass);
-                if (!string.IsNullOrEmpty(progId))
-                {
-                    DeleteRegistryKey(otherView + progId);
-                }
             }
         }
     }

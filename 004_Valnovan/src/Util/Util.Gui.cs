@@ -105,9 +105,19 @@ namespace Valnovan
                     NotifyPropertyChanged(this, this.PropertyChanged, propertyName);
                 }
 
+                /// <summary>
+                /// Stores the value and notifies when it differs from the field's; returns whether
+                /// it did.
+                /// </summary>
                 protected bool ChangePropertyFieldAndNotifyStruct<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct
                 {
-                    return ChangePropertyFieldAndNotifyStruct(this, this.PropertyChanged, ref field, value, propertyName);
+                    if (field.Equals(value))
+                    {
+                        return false;
+                    }
+                    field = value;
+                    NotifyPropertyChanged(this, this.PropertyChanged, propertyName);
+                    return true;
                 }
 
                 protected bool ChangePropertyFieldAndNotifyObject<T>(ref T field, T value, [CallerMemberName] string propertyName = null) where T : class
@@ -139,21 +149,6 @@ namespace Valnovan
                 public static void NotifyPropertyChangedFromSetter(object sender, PropertyChangedEventHandler handler, [CallerMemberName] string propertyName = null)
                 {
                     NotifyPropertyChanged(sender, handler, propertyName);
-                }
-
-                /// <summary>
-                /// Stores the value and notifies when it differs from the field's; returns whether
-                /// it did.
-                /// </summary>
-                public static bool ChangePropertyFieldAndNotifyStruct<T>(object sender, PropertyChangedEventHandler handler, ref T field, T value, [CallerMemberName] string propertyName = null) where T : struct
-                {
-                    if (field.Equals(value))
-                    {
-                        return false;
-                    }
-                    field = value;
-                    NotifyPropertyChanged(sender, handler, propertyName);
-                    return true;
                 }
 
                 public static bool ChangePropertyFieldAndNotifyObject<T>(object sender, PropertyChangedEventHandler handler, ref T field, T value, [CallerMemberName] string propertyName = null) where T : class
@@ -215,21 +210,37 @@ namespace Valnovan
             public string name;
             public Thread workerThread { get; private set; }
 
+            /// <summary>
+            /// Runs the work on a thread of its own, which ends when the work ends, so that Join
+            /// and Abort act on this work alone. A failure of the work is thrown on here, to reach
+            /// RunWorkerCompleted.
+            /// </summary>
             protected override void OnDoWork(DoWorkEventArgs e)
             {
-                this.workerThread = Thread.CurrentThread;
-                if (this.name != null && this.workerThread.Name == null)
+                Exception failure = null;
+                this.workerThread = new Thread(() =>
                 {
-                    this.workerThread.Name = this.name;
-                }
-                try
+                    try
+                    {
+                        base.OnDoWork(e);
+                    }
+                    catch (ThreadAbortException)
+                    {
+                        e.Cancel = true;
+                        Thread.ResetAbort();
+                    }
+                    catch (Exception workFailure)
+                    {
+                        failure = workFailure;
+                    }
+                });
+                this.workerThread.Name = this.name;
+                this.workerThread.IsBackground = true;
+                this.workerThread.Start();
+                this.workerThread.Join();
+                if (failure != null)
                 {
-                    base.OnDoWork(e);
-                }
-                catch (ThreadAbortException)
-                {
-                    e.Cancel = true;
-                    Thread.ResetAbort();
+                    RethrowExceptionSameStackTrace(failure);
                 }
             }
 

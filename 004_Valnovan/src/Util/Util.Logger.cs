@@ -21,17 +21,14 @@ namespace Valnovan
                 /// <summary>The user's temporary folder.</summary>
                 Temp,
                 /// <summary>targetDirectoryAppDataSubdirectory under the common application data folder.</summary>
-                CommonAppDataSubdirectory,
-                /// <summary>targetDirectoryAppDataSubdirectory under the user's application data folder.</summary>
-                AppDataSubdirectory
+                CommonAppDataSubdirectory
             }
 
             public enum CharacterEncoding
             {
                 Utf8,
                 /// <summary>The system's ANSI code page.</summary>
-                Mbcs,
-                Unicode
+                Mbcs
             }
 
             public class Configuration
@@ -65,9 +62,6 @@ namespace Valnovan
                     {
                         case TargetDirectoryType.CommonAppDataSubdirectory:
                             folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), newConfiguration.targetDirectoryAppDataSubdirectory ?? "");
-                            break;
-                        case TargetDirectoryType.AppDataSubdirectory:
-                            folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), newConfiguration.targetDirectoryAppDataSubdirectory ?? "");
                             break;
                         default:
                             folder = Path.GetTempPath();
@@ -105,7 +99,6 @@ namespace Valnovan
                 switch (this.configuration.encoding)
                 {
                     case CharacterEncoding.Mbcs: return Encoding.Default;
-                    case CharacterEncoding.Unicode: return Encoding.Unicode;
                     default: return new UTF8Encoding(false);
                 }
             }

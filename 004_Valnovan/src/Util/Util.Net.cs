@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32;
 
@@ -83,22 +84,64 @@ namespace Valnovan
                 return GetMachineDomain().Length > 0;
             }
 
-            /// <summary>
-            /// The NetBIOS name of a domain given by either name: the first label of a DNS name.
-            /// </summary>
-            public static string GetDomainName_Netbios(string domain)
+            private const uint DS_RETURN_DNS_NAME = 0x40000000;
+            private const uint DS_RETURN_FLAT_NAME = 0x80000000;
+
+            [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+            private struct DOMAIN_CONTROLLER_INFO
             {
-                return domain.Split('.')[0].ToUpperInvariant();
+                public string DomainControllerName;
+                public string DomainControllerAddress;
+                public uint DomainControllerAddressType;
+                public Guid DomainGuid;
+                public string DomainName;
+                public string DnsForestName;
+                public uint Flags;
+                public string DcSiteName;
+                public string ClientSiteName;
+            }
+
+            [DllImport("netapi32.dll", CharSet = CharSet.Unicode)]
+            private static extern int DsGetDcName(string computerName, string domainName, IntPtr domainGuid, string siteName, uint flags, out IntPtr domainControllerInfo);
+
+            [DllImport("netapi32.dll")]
+            private static extern int NetApiBufferFree(IntPtr buffer);
+
+            /// <summary>
+            /// The domain's name as Windows gives it with the flag, or the name as given when
+            /// Windows finds no such domain.
+            /// </summary>
+            private static string QueryDomainName(string domain, uint nameFlag)
+            {
+                IntPtr info;
+                if (DsGetDcName(null, domain, IntPtr.Zero, null, nameFlag, out info) != 0)
+                {
+                    return domain;
+                }
+                try
+                {
+                    return ((DOMAIN_CONTROLLER_INFO)Marshal.PtrToStructure(info, typeof(DOMAIN_CONTROLLER_INFO))).DomainName;
+                }
+                finally
+                {
+                    NetApiBufferFree(info);
+                }
             }
 
             /// <summary>
-            /// The DNS name of a domain given by either name: a NetBIOS name is the first label of
-            /// the machine's domain when that is the domain meant, and stays as it is otherwise.
+            /// The NetBIOS name of a domain given by either name.
+            /// </summary>
+            public static string GetDomainName_Netbios(string domain)
+            {
+                return QueryDomainName(domain, DS_RETURN_FLAT_NAME);
+            }
+
+            /// <summary>
+            /// The DNS name of a domain given by either name.
             /// </summary>
             public static string GetDomainName_Dns(string domain)
             {
-                string machineDomain = GetMachineDomain();
-                return !domain.Contains(".") && GetDomainName_Netbios(machineDomain).EqualsNoCase(domain) ? machineDomain : domain;
+                return QueryDomainName(domain, DS_RETURN_DNS_NAME);
             }
         }
     }

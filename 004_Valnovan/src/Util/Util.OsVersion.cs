@@ -39,11 +39,6 @@ namespace Valnovan
 
         public struct OSVERSIONINFOEX
         {
-            public int dwMajorVersion;
-            public int dwMinorVersion;
-            public int dwBuildNumber;
-            public PlatformID dwPlatformId;
-            public string szCSDVersion;
             public WindowsSuiteMask wSuiteMask;
             public WindowsProductType wProductType;
         }
@@ -54,15 +49,7 @@ namespace Valnovan
         /// </summary>
         public static OSVERSIONINFOEX GetOsVersion()
         {
-            OperatingSystem system = Environment.OSVersion;
-            OSVERSIONINFOEX result = new OSVERSIONINFOEX
-            {
-                dwMajorVersion = system.Version.Major,
-                dwMinorVersion = system.Version.Minor,
-                dwBuildNumber = system.Version.Build,
-                dwPlatformId = system.Platform,
-                szCSDVersion = system.ServicePack
-            };
+            OSVERSIONINFOEX result = new OSVERSIONINFOEX();
             using (RegistryKey options = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ProductOptions"))
             {
                 if (options != null)

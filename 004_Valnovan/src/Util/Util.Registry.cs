@@ -9,11 +9,11 @@ namespace Valnovan
     internal static partial class Util
     {
         /// <summary>
-        /// Opens a key given as HIVE\path. The hive is HKLM, HKCU, HKCR or HKU, or its
-        /// HKEY_... name, and may end in 64 or 32 to choose that registry view. Returns null when
-        /// the key is missing and create is false.
+        /// Opens a key given as HIVE\path. The hive is HKLM or HKCU, or its HKEY_... name, and
+        /// may end in 64 or 32 to choose that registry view. Returns null when the key is missing
+        /// and create is false. An opened key is read-only unless writable is set.
         /// </summary>
-        public static RegistryKey OpenRegistryKey(string keyPath, bool create)
+        public static RegistryKey OpenRegistryKey(string keyPath, bool create, bool writable = false)
         {
             int separator = keyPath.IndexOf('\\');
             string hiveName = (separator < 0 ? keyPath : keyPath.Substring(0, separator)).ToUpperInvariant();
@@ -29,13 +29,11 @@ namespace Valnovan
             {
                 case "HKLM": case "HKEY_LOCAL_MACHINE": hive = RegistryHive.LocalMachine; break;
                 case "HKCU": case "HKEY_CURRENT_USER": hive = RegistryHive.CurrentUser; break;
-                case "HKCR": case "HKEY_CLASSES_ROOT": hive = RegistryHive.ClassesRoot; break;
-                case "HKU": case "HKEY_USERS": hive = RegistryHive.Users; break;
                 default: throw new ArgumentException(string.Format("Unknown registry hive in {0}", keyPath), "keyPath");
             }
             // The base key is left open: under Mono, closing it closes the keys opened from it.
             RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, view);
-            return create ? baseKey.CreateSubKey(subkeyPath) : baseKey.OpenSubKey(subkeyPath, true);
+            return create ? baseKey.CreateSubKey(subkeyPath) : baseKey.OpenSubKey(subkeyPath, writable);
         }
 
         /// <summary>
@@ -44,7 +42,7 @@ namespace Valnovan
         public static void DeleteRegistryKey(string keyPath)
         {
             int separator = keyPath.LastIndexOf('\\');
-            using (RegistryKey parent = OpenRegistryKey(keyPath.Substring(0, separator), false))
+            using (RegistryKey parent = OpenRegistryKey(keyPath.Substring(0, separator), false, true))
             {
                 if (parent != null)
                 {

@@ -101,11 +101,19 @@ namespace Valnovan
 
             /// <summary>
             /// The address of the Remote Desktop client of this session, or null when it gave
-            /// none. An IPv4 address sits at bytes 2 to 5 of the address field.
+            /// none or the query failed. An IPv4 address sits at bytes 2 to 5 of the address field.
             /// </summary>
             public static IPAddress GetClientConnectionIpAddress()
             {
-                WTS_CLIENT_ADDRESS address = QueryCurrentSession<WTS_CLIENT_ADDRESS>(WTS_INFO_CLASS.WTSClientAddress);
+                WTS_CLIENT_ADDRESS address;
+                try
+                {
+                    address = QueryCurrentSession<WTS_CLIENT_ADDRESS>(WTS_INFO_CLASS.WTSClientAddress);
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    return null;
+                }
                 if (address.AddressFamily == (int)System.Net.Sockets.AddressFamily.InterNetwork)
                 {
                     return new IPAddress(new[] { address.Address[2], address.Address[3], address.Address[4], address.Address[5] });

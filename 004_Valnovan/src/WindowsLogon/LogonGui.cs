@@ -133,8 +133,8 @@ namespace Valnovan.WindowsLogon
                 // This applies to workstation editions only, not to servers.
                 if (Environment.OSVersion.Version.LessThanEquals_MajorMinor(new Version(6, 1)) && Util.GetOsVersion().wProductType == WindowsProductType.VER_NT_WORKSTATION)
                 {
-                    // This applies only to NT 6.1 and earlier workstations. An explicit display
-                    // mode is never overridden, only Automatic.
+                    // This applies only to NT 6.1 and earlier workstations. Only New, the
+                    // default, is switched; a Compatible setting stays.
                     if (configuration.useNewGuiOnOldWindowsClient == false)
                     {
                         if (configuration.displayMode == GuiDisplayMode.New)
