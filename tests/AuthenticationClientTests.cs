@@ -82,12 +82,17 @@ namespace Valnovan.Tests
             }
         }
 
-        private static void WaitForState(AuthenticateTransaction transaction, AuthenticateTransaction.State state)
+        private static void WaitUntil(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && transaction.state != state; i++)
+            for (int i = 0; i < 200 && !condition(); i++)
             {
                 System.Threading.Thread.Sleep(50);
             }
+        }
+
+        private static void WaitForState(AuthenticateTransaction transaction, AuthenticateTransaction.State state)
+        {
+            WaitUntil(() => transaction.state == state);
             Assert.Equal(state, transaction.state);
         }
 
@@ -134,10 +139,7 @@ namespace Valnovan.Tests
                 transaction.StartGetCapabilities();
                 WaitForState(transaction, AuthenticateTransaction.State.WaitingForAuthenticationRequest);
                 transaction.StartAuthentication();
-                for (int i = 0; i < 200 && transaction.authenticationResult.statusType != AuthenticationStatus.Pushed; i++)
-                {
-                    System.Threading.Thread.Sleep(50);
-                }
+                WaitUntil(() => transaction.authenticationResult.statusType == AuthenticationStatus.Pushed);
                 Assert.Equal(AuthenticationStatus.Pushed, transaction.authenticationResult.statusType);
                 var worker = (Util.AbortableBackgroundWorker)typeof(AuthenticateTransaction).GetField("workerThread", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(transaction);
                 transaction.Cancel();
