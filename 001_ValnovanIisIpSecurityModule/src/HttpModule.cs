@@ -239,9 +239,10 @@ namespace Valnovan.Iis.IpSecurityModule
     /// </returns>
     private string GetApplicationRelativeRequestPath(HttpContext requestContext)
       {
-      // Strips the application path. With ApplicationPath "/app", AbsolutePath "/app/docs/" gives
-      // "/docs/", trimmed below to "/docs"; AbsolutePath "/app" gives "" and becomes "/".
-      string relativePath = requestContext.Request.Url.AbsolutePath.Substring(requestContext.Request.ApplicationPath.Length);
+      // Strips the application path without its trailing slash. With ApplicationPath "/app",
+      // AbsolutePath "/app/docs/" gives "/docs/", trimmed below to "/docs"; AbsolutePath "/app"
+      // gives "" and becomes "/". At the root ("/"), "/docs" keeps its leading slash.
+      string relativePath = requestContext.Request.Url.AbsolutePath.Substring(requestContext.Request.ApplicationPath.TrimEnd('/').Length);
 
       // Use the root path when nothing is left
       if (string.IsNullOrEmpty(relativePath))
