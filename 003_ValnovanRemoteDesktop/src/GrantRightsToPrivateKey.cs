@@ -163,9 +163,9 @@ namespace Valnovan.RemoteDesktop
                     // A trailing -d is accepted only right after the account name. For example, -s
                     // or -t with -d gives six arguments, and -a with -d gives five. Any other
                     // extra argument makes the command line invalid.
-                    if (args.Length == accountNameIndex + 2)
+                    if (args.Length >= accountNameIndex + 2)
 				    {
-				        if (args[accountNameIndex + 1].Equals("-d", StringComparison.CurrentCultureIgnoreCase))
+				        if (args.Length == accountNameIndex + 2 && args[accountNameIndex + 1].Equals("-d", StringComparison.CurrentCultureIgnoreCase))
 				        {
 				            actionMode = ActionMode.Revoke;
 				        }
@@ -298,9 +298,9 @@ namespace Valnovan.RemoteDesktop
                     targetPrivateKey.CspKeyContainerInfo.ProviderName,
                     targetPrivateKey.CspKeyContainerInfo.KeyContainerName);
                 // UseExistingKey makes opening fail if the container is missing, so no new key
-                // pair is ever created here. UseMachineKeyStore looks in the machine key set even
-                // when the context given is CurrentUser.
-                theCspParameters.Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey;
+                // pair is ever created here. UseMachineKeyStore is set only for a key of the
+                // machine key set, so a CurrentUser key is opened in the user's key set.
+                theCspParameters.Flags = (targetPrivateKey.CspKeyContainerInfo.MachineKeyStore ? CspProviderFlags.UseMachineKeyStore : CspProviderFlags.NoFlags) | CspProviderFlags.UseExistingKey;
                 // The rule list starts from the key's current security, so the grant or revoke
                 // below changes only one entry and keeps the rest.
                 theCspParameters.CryptoKeySecurity = targetPrivateKey.CspKeyContainerInfo.CryptoKeySecurity;
