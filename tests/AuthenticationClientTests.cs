@@ -72,6 +72,48 @@ namespace Valnovan.Tests
         }
 
         [Fact]
+        public void AFailedAuthenticationEndsInThePolicysVerdictOrItsFailure()
+        {
+            // The service refuses a device that the user does not have: a method failure.
+            Configuration open = NewConfiguration();
+            open.failPolicy = FailOpen;
+            using (Client client = NewClient(open))
+            {
+                AuthenticateResult allowed = client.Authenticate(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Push, ClientIpSource.None, "DPNONE1", null, null);
+                Assert.True(allowed.allow);
+                Assert.True(allowed.setByRemotingFailurePolicy);
+            }
+            Configuration undecided = NewConfiguration();
+            undecided.failPolicy = new CommunicationFailurePolicy_ByType(0, 0, 0, 0);
+            using (Client client = NewClient(undecided))
+            {
+                Assert.Throws<ValnovanMethodFailedException>(() => client.Authenticate(UserIdentity.CreateUsername("alice"), AuthenticationMethod.Push, ClientIpSource.None, "DPNONE1", null, null));
+            }
+        }
+
+        [Fact]
+        public void ACapturedCallSurvivesSerialization()
+        {
+            var request = (HttpWebRequest)WebRequest.Create($"https://localhost:{StandInPort}/auth/v2/ping");
+            request.Method = "POST";
+            byte[] body = System.Text.Encoding.UTF8.GetBytes("a=1");
+            using (System.IO.Stream stream = request.GetRequestStream())
+            {
+                stream.Write(body, 0, body.Length);
+            }
+            var formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            using (var buffer = new System.IO.MemoryStream())
+            {
+                formatter.Serialize(buffer, new WebMethodFailure(request, System.Text.Encoding.UTF8));
+                buffer.Position = 0;
+                var read = (WebMethodFailure)formatter.Deserialize(buffer);
+                Assert.Equal(HttpStatusCode.OK, read.responseServerStatusCode);
+                Assert.Contains("\"time\"", read.responseText);
+                Assert.Equal(System.Text.Encoding.UTF8, read.requestTextEncoding);
+            }
+        }
+
+        [Fact]
         public void AWrongPasscodeIsDenied()
         {
             using (Client client = NewClient())
@@ -125,6 +167,23 @@ namespace Valnovan.Tests
                 Assert.True(transaction.authenticationResult.allow);
                 Assert.True(transaction.authenticationStatusUpdates[0].inProgress);
                 Assert.Equal(AuthenticationStatus.Pushed, transaction.authenticationStatusUpdates[0].statusType);
+            }
+        }
+
+        [Fact]
+        public void WaitEndsWithTheCapabilitiesWhenTheyEndTheTransaction()
+        {
+            using (Client client = NewClient())
+            using (AuthenticateTransaction transaction = StartPush(client, "carol"))
+            {
+                // Carol is bypassed, so the capabilities allow her and end the transaction.
+                Assert.True(transaction.Wait(TimeSpan.FromSeconds(30)));
+                Assert.True(transaction.authenticationResult.allow);
+                // Waiting again, on a transaction no longer Ready, fails at once.
+                var again = System.Threading.Tasks.Task.Run(() => transaction.Wait(TimeSpan.MaxValue));
+                Assert.True(again.Wait(TimeSpan.FromSeconds(10)));
+                Assert.False(again.Result);
+                Assert.IsType<InvalidOperationException>(transaction.failureException);
             }
         }
 

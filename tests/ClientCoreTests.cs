@@ -57,6 +57,37 @@ namespace Valnovan.Tests
         }
 
         [Fact]
+        public void TheCompatibleGuiValueSwitchesOldWorkstationsToTheCompatibleGui()
+        {
+            string path = @"HKCU\SOFTWARE\ValnovanTests\" + Guid.NewGuid().ToString("N");
+            try
+            {
+                using (RegistryKey key = Util.OpenRegistryKey(path, true))
+                {
+                    key.SetValue("GuiUseCompatibleGuiOnOldWindowsClient", 0, RegistryValueKind.DWord);
+                }
+                Assert.False(Util.Serialization.Registry.DeserializeObject<WindowsLogon.Configuration>(path).useCompatibleGuiOnOldWindowsClient);
+                using (RegistryKey key = Util.OpenRegistryKey(path, true))
+                {
+                    key.DeleteValue("GuiUseCompatibleGuiOnOldWindowsClient");
+                }
+                // Unset, old workstations get the compatible GUI.
+                Assert.True(Util.Serialization.Registry.DeserializeObject<WindowsLogon.Configuration>(path).useCompatibleGuiOnOldWindowsClient);
+            }
+            finally
+            {
+                Util.DeleteRegistryKey(path);
+            }
+        }
+
+        [Fact]
+        public void TheAgentStringGivesEachVersionAsMajorMinorBuildRevision()
+        {
+            // Tests.csproj gives this assembly, the integration, file version 1.2.3.4.
+            Assert.Contains(" Integration 1.2.3.4 ", ClientBaseConfiguration.CreateAgentStringProductVersion("Tests"));
+        }
+
+        [Fact]
         public void TheSettingsClassesOwnRoundTripsRun()
         {
             Gui.Configuration.UnitTest();
@@ -85,8 +116,9 @@ namespace Valnovan.Tests
         [Fact]
         public void FailuresMapToTheirFailPointAndThePolicyDecides()
         {
-            // Permits connection failures, denies method failures, and says nothing of timeouts.
-            var policy = new CommunicationFailurePolicy_ByType(FailPoint.None, FailPoint.None, FailPoint.Connect, FailPoint.Method);
+            // Permits connection failures, denies method failures, and says nothing of timeouts;
+            // a failed capabilities call is permitted for timeouts alone.
+            var policy = new CommunicationFailurePolicy_ByType(FailPoint.Timeout, FailPoint.None, FailPoint.Connect, FailPoint.Method);
             var connect = new WebException("refused", WebExceptionStatus.ConnectFailure);
             var timeout = new TimeoutException();
             var method = new ValnovanMethodFailedException(40002, "Invalid request", null, new Uri("https://localhost/auth/v2/auth"));
@@ -95,6 +127,9 @@ namespace Valnovan.Tests
             Assert.Equal(AuthenticationFailureAction.Deny, policy.AuthenticationFailureAuthenticationResult(method, "localhost", true));
             Assert.Equal(AuthenticationFailureAction.KeepTrying, policy.AuthenticationFailureAuthenticationResult(timeout, "localhost", true));
             Assert.Equal(AuthenticationFailureAction.Deny, policy.AuthenticationFailureAuthenticationResult(null, "localhost", true));
+            // A web request that timed out is a timeout too.
+            Assert.True(policy.GetCapabilitiesFailureAuthenticationResult(new WebException("timed out", WebExceptionStatus.Timeout), "localhost", true));
+            Assert.False(policy.GetCapabilitiesFailureAuthenticationResult(connect, "localhost", true));
 
             foreach (Exception failure in new Exception[] { connect, timeout, method })
             {

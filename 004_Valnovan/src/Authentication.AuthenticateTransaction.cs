@@ -718,6 +718,7 @@ namespace Valnovan
                     {
                         throw new InvalidOperationException("Transaction state invalid");
                     });
+                    return result;
                 }
 
                 if (timeout == TimeSpan.MaxValue)
@@ -740,6 +741,8 @@ namespace Valnovan
                 StartGetCapabilities();
                 bool capabilitiesCompleted = waitCompleteEvent.WaitOne(timeout);
                 this.PropertyChanged -= capabilitiesHandler;
+                // A bypass, a refusal or a failure policy ends the transaction at this stage.
+                result = capabilitiesCompleted && this.state == State.Done;
 
                 if (capabilitiesCompleted && this.state == State.WaitingForAuthenticationRequest)
                 {
@@ -781,6 +784,12 @@ namespace Valnovan
 
             private void Dispose(bool calledFromDispose)
             {
+                // A second call finds the lock already released.
+                if (this.internalLock == null)
+                {
+                    return;
+                }
+
                 if (this.workerThread != null)
                 {
                     if (this.workerThread.IsBusy)

@@ -111,7 +111,7 @@ namespace Valnovan
 
                 newResult = TranslateWaitforstatusFailureToAuthenticateResult(failureException);
                 retryMethod = true;
-                return newResult == null;
+                return newResult != null;
             }
 
             public AuthenticateResult TranslateWaitforstatusFailureToAuthenticateResult(Exception failureException)

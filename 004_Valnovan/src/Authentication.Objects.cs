@@ -699,7 +699,7 @@ namespace Valnovan
                     {
                         result = FailPoint.Marshalling;
                     }
-                    else if (failureException is System.TimeoutException)
+                    else if (failureException is System.TimeoutException || (failureException as WebException)?.Status == WebExceptionStatus.Timeout)
                     {
                         result = FailPoint.Timeout;
                     }

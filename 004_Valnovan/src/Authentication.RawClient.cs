@@ -179,6 +179,9 @@ namespace Valnovan
             }
 
 
+            [System.Runtime.InteropServices.DllImport("gdi32")]
+            private static extern bool DeleteObject(IntPtr objectHandle);
+
             public System.Windows.Controls.Image GetLogoWpf()
             {
                 System.Drawing.Image logo = null;
@@ -194,15 +197,28 @@ namespace Valnovan
                 logo = this.GetLogo();
                 if (logo != null)
                 {
-                    // Convert BMP to WPF BitmapSource
-                    Bitmap logoBitmap = new Bitmap(logo);
-                    BitmapSource source = Imaging.CreateBitmapSourceFromHBitmap
-                    (
-                        logoBitmap.GetHbitmap(),
-                        IntPtr.Zero,
-                        System.Windows.Int32Rect.Empty,
-                        BitmapSizeOptions.FromEmptyOptions()
-                    );
+                    // Convert BMP to WPF BitmapSource, which copies the pixels, so the GDI bitmap
+                    // and the images are released afterwards
+                    BitmapSource source;
+                    using (logo)
+                    using (Bitmap logoBitmap = new Bitmap(logo))
+                    {
+                        IntPtr logoBitmapHandle = logoBitmap.GetHbitmap();
+                        try
+                        {
+                            source = Imaging.CreateBitmapSourceFromHBitmap
+                            (
+                                logoBitmapHandle,
+                                IntPtr.Zero,
+                                System.Windows.Int32Rect.Empty,
+                                BitmapSizeOptions.FromEmptyOptions()
+                            );
+                        }
+                        finally
+                        {
+                            DeleteObject(logoBitmapHandle);
+                        }
+                    }
 
                     result = new System.Windows.Controls.Image();
                     result.Source = source;
@@ -683,7 +699,7 @@ namespace Valnovan
                     {
                         if (String.IsNullOrEmpty(targetDeviceId))
                         {
-                            throw new ArgumentNullException("Push method requires a target device ID", "targetDeviceId");
+                            throw new ArgumentNullException("targetDeviceId", "Push method requires a target device ID");
                         }
                         parameters["device"] = targetDeviceId;
                     }
@@ -714,7 +730,7 @@ namespace Valnovan
                 {
                     if (String.IsNullOrEmpty(passcode))
                     {
-                        throw new ArgumentNullException("Passcode method requires a passcode", "passcode");
+                        throw new ArgumentNullException("passcode", "Passcode method requires a passcode");
                     }
 
                     parameters["passcode"] = passcode;
@@ -723,7 +739,7 @@ namespace Valnovan
                 {
                     if (String.IsNullOrEmpty(targetDeviceId))
                     {
-                        throw new ArgumentNullException("Phone method requires a target device ID", "targetDeviceId");
+                        throw new ArgumentNullException("targetDeviceId", "Phone method requires a target device ID");
                     }
                     parameters["device"] = targetDeviceId;
                 }

@@ -86,9 +86,9 @@ namespace Valnovan
 					}
 				} catch (Exception currException) {
 					Util.Logger.globalLogger.WriteException(currException);
-					// If starting the request fails, responseDone is never set, so the waiter ends
-					// with a timeout or a cancellation.
+					// If starting the request fails, the waiter is woken at once with the failure.
 					failureException = currException;
+					responseDone.Set();
 				}
 			}
 
@@ -252,7 +252,7 @@ namespace Valnovan
 			{
 
 				WebException webException = errorException as WebException;
-				Boolean realException = false;
+				Boolean realException = true;
 
 				if (webException != null) {
 					// Check for RequestCanceled
@@ -310,7 +310,7 @@ namespace Valnovan
 			}
 		}
 
-		protected EventWaitHandle cancellationEvent = new AutoResetEvent(false);
+		protected EventWaitHandle cancellationEvent;
 		private object valnovanTimeOffsetLock = new object();
 
 		protected void ClientBaseInitialize(ConfigType newConfig)

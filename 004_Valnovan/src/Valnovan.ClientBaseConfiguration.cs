@@ -288,9 +288,9 @@ namespace Valnovan {
             }
             string hostSuiteDescription = Util.GetFlagsDescription ( winVersion.wSuiteMask );
 			
-            string valnovanProductNumber = string.Format ( "{0}.{1}.{2}.{3}", info.FileMajorPart, info.FileMinorPart, info.FilePrivatePart, info.FileBuildPart );
-            string integrationNumbers = string.Format ( "{0}.{1}.{2}.{3}", callingInfo.FileMajorPart, callingInfo.FileMinorPart, callingInfo.FilePrivatePart, callingInfo.FileBuildPart );
-            string hostProcessNumbers = string.Format ( "{0}.{1}.{2}.{3}", theProcessInfo.FileMajorPart, theProcessInfo.FileMinorPart, theProcessInfo.FilePrivatePart, theProcessInfo.FileBuildPart );
+            string valnovanProductNumber = string.Format ( "{0}.{1}.{2}.{3}", info.FileMajorPart, info.FileMinorPart, info.FileBuildPart, info.FilePrivatePart );
+            string integrationNumbers = string.Format ( "{0}.{1}.{2}.{3}", callingInfo.FileMajorPart, callingInfo.FileMinorPart, callingInfo.FileBuildPart, callingInfo.FilePrivatePart );
+            string hostProcessNumbers = string.Format ( "{0}.{1}.{2}.{3}", theProcessInfo.FileMajorPart, theProcessInfo.FileMinorPart, theProcessInfo.FileBuildPart, theProcessInfo.FilePrivatePart );
             string osVersion = string.Format ( "{0}.{1}.{2} {3} {4}:{5}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, Environment.OSVersion.Version.Build, hostType, hostOsDescription, hostSuiteDescription );
             return string.Format ( "{0}/Client {1} Integration {2} Host {3} OS {4}", agentId, valnovanProductNumber, integrationNumbers, hostProcessNumbers, osVersion );
         }
@@ -306,9 +306,7 @@ namespace Valnovan {
             firstInvalidValueName = null;
 
             if ( string.IsNullOrWhiteSpace ( this.apiHostname ) ) {
-                // Asks for "apiHostName", while the property is spelled apiHostname; the lookup
-                // gets the string exactly as written here.
-                firstInvalidValueName = Util.Serialization.Registry.GetSerializationValueName ( this, "apiHostName" );
+                firstInvalidValueName = Util.Serialization.Registry.GetSerializationValueName ( this, "apiHostname" );
 
             } else if ( string.IsNullOrWhiteSpace ( this.integrationId ) ) {
                 firstInvalidValueName = Util.Serialization.Registry.GetSerializationValueName ( this, "integrationId" );

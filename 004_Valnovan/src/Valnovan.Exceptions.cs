@@ -112,16 +112,16 @@ namespace Valnovan {
         public override string Message {
             get {
                 var message = string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.", this.differential );
-                // Shorter spans are shown in coarser units. Ranges are checked against the signed
-                // totals, so any negative skew takes the first branch. At one day or more the
-                // plain TimeSpan text from above is kept.
-                if (  this.differential.TotalSeconds < 60  ) {
-                    // Milliseconds are not zero-padded, so 5 seconds 7 ms prints as "5.7 seconds".
-                    message = string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.{1} seconds.", this.differential.Seconds, this.differential.Milliseconds );
-                } else if (  this.differential.TotalMinutes < 60  ) {
-                    message = string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} minutes, {1}.{2} seconds.", this.differential.Minutes, this.differential.Seconds, this.differential.Milliseconds );
-                } else if (  this.differential.TotalDays < 1  ) {
-                    message =  string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} hours, {1} minutes, {2}.{3} seconds.", this.differential.Hours, this.differential.Minutes, this.differential.Seconds, this.differential.Milliseconds );
+                // Shorter spans are shown in coarser units. Ranges are checked against the size of
+                // the skew, so a negative skew is shown in the same units, with negative parts.
+                // At one day or more the plain TimeSpan text from above is kept. Milliseconds are
+                // padded, so 5 seconds 7 ms prints as "5.007 seconds".
+                if (  this.differential.Duration ( ).TotalSeconds < 60  ) {
+                    message = string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0}.{1:000} seconds.", this.differential.Seconds, Math.Abs ( this.differential.Milliseconds ) );
+                } else if (  this.differential.Duration ( ).TotalMinutes < 60  ) {
+                    message = string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} minutes, {1}.{2:000} seconds.", this.differential.Minutes, this.differential.Seconds, Math.Abs ( this.differential.Milliseconds ) );
+                } else if (  this.differential.Duration ( ).TotalDays < 1  ) {
+                    message =  string.Format ( "Local time is too different from Valnovan time to use Valnovan services.  The time differential is {0} hours, {1} minutes, {2}.{3:000} seconds.", this.differential.Hours, this.differential.Minutes, this.differential.Seconds, Math.Abs ( this.differential.Milliseconds ) );
                 }
                 return string.Format ( "{0}  Client UTC time was {1}, service UTC time at client time was {2}, and service time in response was {3}.", message, this.clientTime, this.serviceTimeAtClientTime, this.serviceTimeInResponse );
             }
@@ -162,6 +162,7 @@ namespace Valnovan {
     /// <summary>
     /// Captures the request and response of a failed web call so they can be inspected later.
     /// </summary>
+    [ Serializable ]
     internal class WebMethodFailure : Exception, ISerializable {
         private const string FieldName_requestUrl = "requestUrl";
         public Uri requestUrl { get; private set; }
@@ -201,11 +202,11 @@ namespace Valnovan {
         public WebMethodFailure ( HttpWebRequest requestSent, Encoding requestEncoding ) {
             this.requestUrl = requestSent.RequestUri;
             this.requestMethod = requestSent.Method;
-            // GetRequestStream on a request that has already been sent may throw, and the stream
-            // may not report its Length or allow seeking. Capture therefore depends on the stream
-            // this request was given.
+            this.requestTextEncoding = requestEncoding;
+            // GetRequestStream on a request that has already been sent may throw. A network
+            // stream neither reports its Length nor seeks, so only a seekable stream is captured.
             var requestStream = requestSent.GetRequestStream ( );
-            if (  requestStream.Length > 0  ) {
+            if (  requestStream.CanSeek && requestStream.Length > 0  ) {
                 requestStream.Seek ( 0, SeekOrigin.Begin );
                 this.requestPayload = new byte [ requestStream.Length ];
                 requestStream.Read ( this.requestPayload, 0, this.requestPayload.Length );
@@ -219,16 +220,17 @@ namespace Valnovan {
             var webResponse = ( HttpWebResponse ) requestSent.GetResponse ( );
             this.responseServerStatusCode = webResponse.StatusCode;
             this.responseServerStatusCodeDescription = webResponse.StatusDescription;
-            // ContentEncoding holds the content coding header, such as gzip, not a charset;
-            // GetEncoding throws if it does not name a text encoding.
-            this.responseTextEncoding = Encoding.GetEncoding ( webResponse.ContentEncoding );
-            var responseStream = webResponse.GetResponseStream ( );
+            // The charset comes from the Content-Type header (ContentEncoding is the content coding,
+            // such as gzip); without one the text is read as UTF-8, as the service sends it.
+            this.responseTextEncoding = Encoding.GetEncoding ( string.IsNullOrEmpty ( webResponse.CharacterSet ) ? Encoding.UTF8.WebName : webResponse.CharacterSet );
+            // A network stream has no Length, so the body is copied into memory first.
+            var responseStream = new MemoryStream ( );
+            webResponse.GetResponseStream ( ).CopyTo ( responseStream );
             if (  responseStream.Length > 0  ) {
                 responseStream.Seek ( 0, SeekOrigin.Begin );
                 this.responsePayload = new byte [ responseStream.Length ];
                 responseStream.Read ( this.responsePayload, 0, this.responsePayload.Length );
-                if (  webResponse.ContentEncoding != null && responseStream.Length > 0  ) {
-                    this.responseTextEncoding = Encoding.GetEncoding ( webResponse.ContentEncoding );
+                if (  this.responseTextEncoding != null && responseStream.Length > 0  ) {
                     this.responseText = this.responseTextEncoding.GetString ( this.responsePayload );
                 }
             }
@@ -257,16 +259,15 @@ namespace Valnovan {
             targetInfo.AddValue ( WebMethodFailure.FieldName_requestMethod, this.requestMethod );
 
             targetInfo.AddValue ( WebMethodFailure.FieldName_requestPayload, this.requestPayload );
-            // Saved by EncodingName, the display name, but read back through GetEncoding; a null
-            // encoding throws here.
-            targetInfo.AddValue ( WebMethodFailure.FieldName_requestTextEncoding, this.requestTextEncoding.EncodingName );
+            // Saved by WebName, the name that GetEncoding reads back; a null encoding throws here.
+            targetInfo.AddValue ( WebMethodFailure.FieldName_requestTextEncoding, this.requestTextEncoding.WebName );
             targetInfo.AddValue ( WebMethodFailure.FieldName_requestText, this.requestText );
 
             targetInfo.AddValue ( WebMethodFailure.FieldName_responseServerStatusCode, this.responseServerStatusCode );
             targetInfo.AddValue ( WebMethodFailure.FieldName_responseServerStatusCodeDescription, this.responseServerStatusCodeDescription );
 
             targetInfo.AddValue ( WebMethodFailure.FieldName_responsePayload, this.responsePayload );
-            targetInfo.AddValue ( WebMethodFailure.FieldName_responseTextEncoding, this.responseTextEncoding.EncodingName );
+            targetInfo.AddValue ( WebMethodFailure.FieldName_responseTextEncoding, this.responseTextEncoding.WebName );
             targetInfo.AddValue ( WebMethodFailure.FieldName_responseText, this.responseText );
         }
     }

@@ -213,11 +213,12 @@ namespace Valnovan.Gui
             get { return this.property_customEnrollmentPortalUrlString; }
             set
             {
-                // A Uri is built only when the helper reports that the stored string actually
-                // changed.
-                if (Util.Gui.GuiBase.ChangePropertyFieldAndNotifyString(this, PropertyChanged, ref this.property_customEnrollmentPortalUrlString, value))
+                // A Uri is set only when the helper reports that the stored string actually
+                // changed and it is an absolute URI; empty or partly typed text is skipped.
+                if (Util.Gui.GuiBase.ChangePropertyFieldAndNotifyString(this, PropertyChanged, ref this.property_customEnrollmentPortalUrlString, value) &&
+                    Uri.TryCreate(this.property_customEnrollmentPortalUrlString, UriKind.Absolute, out Uri customEnrollmentPortalUrl))
                 {
-                    this.guiConfig.customEnrollmentPortalUrl = new Uri(this.property_customEnrollmentPortalUrlString);
+                    this.guiConfig.customEnrollmentPortalUrl = customEnrollmentPortalUrl;
                 }
             }
         }
@@ -226,9 +227,10 @@ namespace Valnovan.Gui
             get { return this.property_customHelpUrlString; }
             set
             {
-                if (Util.Gui.GuiBase.ChangePropertyFieldAndNotifyString(this, PropertyChanged, ref this.property_customHelpUrlString, value))
+                if (Util.Gui.GuiBase.ChangePropertyFieldAndNotifyString(this, PropertyChanged, ref this.property_customHelpUrlString, value) &&
+                    Uri.TryCreate(this.property_customHelpUrlString, UriKind.Absolute, out Uri customHelpUrl))
                 {
-                    this.guiConfig.customHelpUrl = new Uri(this.property_customHelpUrlString);
+                    this.guiConfig.customHelpUrl = customHelpUrl;
                 }
             }
         }

@@ -99,6 +99,7 @@ namespace Valnovan.Gui
 				NativeWindow guiParent = new NativeWindow();
 				guiParent.AssignHandle(parentWindowHandle);
 				MessageBox.Show(guiParent, errorMessage, "Error", Forms.MessageBoxButtons.OK, Forms.MessageBoxIcon.Error);
+				guiParent.ReleaseHandle();
 				return returnValue;
 			}
 

@@ -478,12 +478,13 @@ namespace Valnovan.Gui
             if ((e.PropertyName.Equals("state", StringComparison.CurrentCultureIgnoreCase)) && (wizardDataModel.transaction.state == AuthenticateTransaction.State.Done))
             {
                 // The transaction can raise several "state" changes after reaching Done, so this
-                // flag makes the error display and close timer run only once; it is set at the end
-                // of this block.
+                // flag makes the error display and close timer run only once; it is set before
+                // any modal error box, which pumps messages, is shown.
                 if (enteredDoneState)
                 {
                     return;
                 }
+                enteredDoneState = true;
 
                 // Without capabilities the call to the service never succeeded. The result is
                 // shown only when the user did not cancel, so a user-driven cancel closes
@@ -576,8 +577,6 @@ namespace Valnovan.Gui
                     };
                     timer.Enabled = true;
                 }
-
-                enteredDoneState = true;
             }
         }
 

@@ -250,6 +250,7 @@ namespace Valnovan.Install
                 Configuration appConfig = IisUtil.GetDefaultSiteApplicationConfiguration(manager, rdWeb);
                 ConfigurationSection systemDiagnosticsSection = appConfig.GetSection("system.diagnostics");
                 ConfigurationElementCollection switches = systemDiagnosticsSection.GetCollection("switches");
+                ConfigurationElementCollection sources = systemDiagnosticsSection.GetCollection("sources");
                 ConfigurationElement trace = systemDiagnosticsSection.GetChildElement("trace");
                 ConfigurationElementCollection sharedListeners = systemDiagnosticsSection.GetCollection("sharedListeners");
 
@@ -349,7 +350,7 @@ namespace Valnovan.Install
                 }
                 else if (!enableStandardLogging && !enableNetworkSslLogging)
                 {
-                    // Remove switches
+                    // Remove switches and sources
                     foreach (string currSwitch in networkLoggingSwitches)
                     {
                         ConfigurationElement networkSwitch =
@@ -359,6 +360,14 @@ namespace Valnovan.Install
                         if (networkSwitch != null)
                         {
                             switches.Remove(networkSwitch);
+                        }
+
+                        // Remove trace source, which names the shared listener removed below
+                        ConfigurationElement networkSource =
+                            sources.FirstOrDefault((ConfigurationElement x) => StringExtensions.StaticEqualsNoCase(x["name"].ToString(), currSwitch));
+                        if (networkSource != null)
+                        {
+                            sources.Remove(networkSource);
                         }
                     }
 

@@ -107,18 +107,18 @@ namespace Valnovan.WindowsLogon
             set { SetOrThrowIfReadOnly(ref property_showSplashScreen, value); }
         }
 
-        // Use the new GUI on old Windows clients.
-        private bool property_useNewGuiOnOldWindowsClient;
+        // Use the compatible GUI on old Windows clients.
+        private bool property_useCompatibleGuiOnOldWindowsClient = true;
         /// <summary>
-        /// The name is the reverse of the registry value name. When true, the new GUI is kept on
-        /// old workstations; when false (the default) they are switched to the compatible GUI.
+        /// When true (the default), old workstations are switched to the compatible GUI; when
+        /// false, the new GUI is kept on them.
         /// </summary>
         [DataMember]
         [DataMemberBool(ValueName = "GuiUseCompatibleGuiOnOldWindowsClient")]
-        public virtual bool         useNewGuiOnOldWindowsClient
+        public virtual bool         useCompatibleGuiOnOldWindowsClient
         {
-            get { return property_useNewGuiOnOldWindowsClient; }
-            set { SetOrThrowIfReadOnly(ref property_useNewGuiOnOldWindowsClient, value); }
+            get { return property_useCompatibleGuiOnOldWindowsClient; }
+            set { SetOrThrowIfReadOnly(ref property_useCompatibleGuiOnOldWindowsClient, value); }
         }
 
         #endregion
@@ -149,7 +149,7 @@ namespace Valnovan.WindowsLogon
             clone.enableTraceLogging = this.enableTraceLogging;
             clone.enableNetworkLogging = this.enableNetworkLogging;
             clone.showSplashScreen = this.showSplashScreen;
-            clone.useNewGuiOnOldWindowsClient = this.useNewGuiOnOldWindowsClient;
+            clone.useCompatibleGuiOnOldWindowsClient = this.useCompatibleGuiOnOldWindowsClient;
             // Must stay last, because every setter after a read-only flag is restored would throw.
             clone.readOnly = this.readOnly;
 

@@ -105,6 +105,7 @@ namespace Valnovan.WindowsLogon
                 if (!configuration.IsValid())
                 {
                     configuration.enableDebugLogging = true;
+                    globalLogger.enableLogging = true;
                     globalLogger.WriteLine("Logging force enabled due to invalid configuration");
                 }
 
@@ -135,7 +136,7 @@ namespace Valnovan.WindowsLogon
                 {
                     // This applies only to NT 6.1 and earlier workstations. Only New, the
                     // default, is switched; a Compatible setting stays.
-                    if (configuration.useNewGuiOnOldWindowsClient == false)
+                    if (configuration.useCompatibleGuiOnOldWindowsClient)
                     {
                         if (configuration.displayMode == GuiDisplayMode.New)
                         {
