@@ -230,9 +230,7 @@ namespace Valnovan {
                 responseStream.Seek ( 0, SeekOrigin.Begin );
                 this.responsePayload = new byte [ responseStream.Length ];
                 responseStream.Read ( this.responsePayload, 0, this.responsePayload.Length );
-                if (  this.responseTextEncoding != null && responseStream.Length > 0  ) {
-                    this.responseText = this.responseTextEncoding.GetString ( this.responsePayload );
-                }
+                this.responseText = this.responseTextEncoding.GetString ( this.responsePayload );
             }
         }
 
