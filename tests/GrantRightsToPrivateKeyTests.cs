@@ -52,8 +52,11 @@ namespace Valnovan.Tests
             string subject = "CN=grant-walk-" + Guid.NewGuid().ToString("N");
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
+            // Mono's certmgr keeps no key whose private exponent or CRT values are shorter than
+            // their full length, so the key is made again until all its parts are full.
+            Sh($"cd {folder} && until openssl genrsa -out k.pem 2048 2>/dev/null && openssl rsa -in k.pem -traditional -outform DER 2>/dev/null | openssl asn1parse -inform DER | awk '/INTEGER/ {{ n++; split($0, a, / l= */); l = a[2] + 0; if (n == 4 && l < 256 || n > 6 && l < 128) short = 1 }} END {{ exit short }}'; do :; done");
             // certmgr imports the certificate with its key, as a person would here.
-            Sh($"cd {folder} && openssl req -x509 -newkey rsa:2048 -nodes -keyout k.pem -out c.pem -days 2 -subj /{subject} 2>/dev/null && openssl pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:pw && certmgr -add -c -p pw My c.pfx");
+            Sh($"cd {folder} && openssl req -x509 -key k.pem -out c.pem -days 2 -subj /{subject} 2>/dev/null && openssl pkcs12 -export -legacy -in c.pem -inkey k.pem -out c.pfx -passout pass:pw && certmgr -add -c -p pw My c.pfx");
             var certificate = new X509Certificate2(Path.Combine(folder, "c.pem"));
             try
             {
