@@ -38,7 +38,7 @@ namespace Valnovan.Iis.IpSecurityModule
     /// <summary>
     /// Header key for any extra local IP addresses.
     /// </summary>
-    public const string Property_AdditionaLocalIps = "additionalLocalIps";
+    public const string Property_AdditionalLocalIps = "additionalLocalIps";
 
     #endregion
 
@@ -150,7 +150,7 @@ namespace Valnovan.Iis.IpSecurityModule
     /// <summary>
     /// Additional IP addresses to be recognized as local.
     /// </summary>
-    [ConfigurationProperty(Property_AdditionaLocalIps, IsRequired = false, IsDefaultCollection = false)]
+    [ConfigurationProperty(Property_AdditionalLocalIps, IsRequired = false, IsDefaultCollection = false)]
     [ConfigurationCollection(typeof(IpElement))]
     public IpCollection additionalLocalIps
       {
@@ -158,12 +158,12 @@ namespace Valnovan.Iis.IpSecurityModule
         {
         // Entries are parsed by StringIpConverter, so a malformed address fails when the section
         // loads rather than at request time.
-        return ((IpCollection)(base[Property_AdditionaLocalIps]));
+        return ((IpCollection)(base[Property_AdditionalLocalIps]));
         }
 
       set
         {
-        base[Property_AdditionaLocalIps] = value;
+        base[Property_AdditionalLocalIps] = value;
         }
       }
 
