@@ -305,7 +305,7 @@ namespace Valnovan
             public FailPoint getCapabilitiesFailureAccessPolicyPermit
             {
                 get { return this.property_getCapabilitiesFailureAccessPolicyPermit; }
-                set { this.SetOrThrowIfReadOnly(ref this.property_getCapabilitiesFailureAccessPolicyPermit, (FailPoint) value); }
+                set { this.SetOrThrowIfReadOnly(ref this.property_getCapabilitiesFailureAccessPolicyPermit, value); }
             }
 
             /// <summary>
@@ -317,7 +317,7 @@ namespace Valnovan
             public FailPoint getCapabilitiesFailureAccessPolicyDeny
             {
                 get { return this.property_getCapabilitiesFailureAccessPolicyDeny; }
-                set { this.SetOrThrowIfReadOnly(ref this.property_getCapabilitiesFailureAccessPolicyDeny, (FailPoint) value); }
+                set { this.SetOrThrowIfReadOnly(ref this.property_getCapabilitiesFailureAccessPolicyDeny, value); }
             }
 
             /// <summary>
@@ -329,7 +329,7 @@ namespace Valnovan
             public FailPoint authenticateFailureAccessPolicyPermit
             {
                 get { return this.property_authenticateFailureAccessPolicyPermit; }
-                set { this.SetOrThrowIfReadOnly(ref this.property_authenticateFailureAccessPolicyPermit, (FailPoint) value); }
+                set { this.SetOrThrowIfReadOnly(ref this.property_authenticateFailureAccessPolicyPermit, value); }
             }
 
             /// <summary>
@@ -341,7 +341,7 @@ namespace Valnovan
             public FailPoint authenticateFailureAccessPolicyDeny
             {
                 get { return this.property_authenticateFailureAccessPolicyDeny; }
-                set { this.SetOrThrowIfReadOnly(ref this.property_authenticateFailureAccessPolicyDeny, (FailPoint) value); }
+                set { this.SetOrThrowIfReadOnly(ref this.property_authenticateFailureAccessPolicyDeny, value); }
             }
 
             private const string ValueName_AuthenticateFailurePolicyPermit = "FailOpen";

@@ -605,7 +605,7 @@ namespace Valnovan
 			if (configuration.permitSsl3) {
 				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Ssl3;
 			} else {
-				if (((SecurityProtocolType)ServicePointManager.SecurityProtocol).HasFlag(SecurityProtocolType.Ssl3)) {
+				if (ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3)) {
 					ServicePointManager.SecurityProtocol &= ~SecurityProtocolType.Ssl3;
 				}
 			}
@@ -613,7 +613,7 @@ namespace Valnovan
 			if (configuration.permitTls10) {
 				ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls;
 			} else {
-				if (((SecurityProtocolType) ServicePointManager.SecurityProtocol).HasFlag(SecurityProtocolType.Tls)) {
+				if (ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Tls)) {
 					ServicePointManager.SecurityProtocol &= ~SecurityProtocolType.Tls;
 				}
 			}
@@ -623,7 +623,7 @@ namespace Valnovan
 					ServicePointManager.SecurityProtocol |= Util.Net.tls11Flag;
 				}
 				else {
-					if (((SecurityProtocolType) ServicePointManager.SecurityProtocol).HasFlag(Util.Net.tls11Flag)) {
+					if (ServicePointManager.SecurityProtocol.HasFlag(Util.Net.tls11Flag)) {
 						ServicePointManager.SecurityProtocol &= ~Util.Net.tls11Flag;
 					}
 				}
@@ -634,7 +634,7 @@ namespace Valnovan
 					ServicePointManager.SecurityProtocol |= Util.Net.tls12Flag;
 				}
 				else {
-					if (((SecurityProtocolType) ServicePointManager.SecurityProtocol).HasFlag(Util.Net.tls12Flag)) {
+					if (ServicePointManager.SecurityProtocol.HasFlag(Util.Net.tls12Flag)) {
 						ServicePointManager.SecurityProtocol &= ~Util.Net.tls12Flag;
 					}
 				}
@@ -776,8 +776,8 @@ namespace Valnovan
 			// Canonical form: date, upper-case method, lower-case host, path and parameters,
 			// joined by newlines. A null parameter string joins as empty, so a call with no
 			// parameters ends the string with a newline.
-			string[] canonicalFormStings = new string[] { dateTimeStringRfc822, webMethod.ToUpperInvariant(), configuration.apiHostname.ToLower(), endpointPath, serializedParameters };
-			string canonicalRequestString = string.Join("\n", canonicalFormStings);
+			string[] canonicalFormStrings = new string[] { dateTimeStringRfc822, webMethod.ToUpperInvariant(), configuration.apiHostname.ToLower(), endpointPath, serializedParameters };
+			string canonicalRequestString = string.Join("\n", canonicalFormStrings);
 
 			// Calculate the signature
 			string signature = ComputeHash(canonicalRequestString);
@@ -924,7 +924,7 @@ namespace Valnovan
 			}
 
 			// Update our notion of current UTC time with the server's time (plus/minus)
-			Authentication.ResultTime resultTime = CallValnovanEndpoint<Authentication.ResultTime>("/auth/v2/ping", ValnovanWebMethod.Get, null, false, timeoutOverride);
+			Authentication.ResultTime resultTime = CallValnovanEndpoint<Authentication.ResultTime>(Authentication.EndpointPath_Ping, ValnovanWebMethod.Get, null, false, timeoutOverride);
 
 			if (resultTime != null) {
 				return resultTime.utcTime;
@@ -941,7 +941,7 @@ namespace Valnovan
 			}
 
 			// Update our notion of current UTC time with the server's time (plus/minus)
-			Authentication.ResultTime resultTime = CallValnovanEndpoint<Authentication.ResultTime>("/auth/v2/ping", ValnovanWebMethod.Get, null, false, timeoutOverride);
+			Authentication.ResultTime resultTime = CallValnovanEndpoint<Authentication.ResultTime>(Authentication.EndpointPath_Ping, ValnovanWebMethod.Get, null, false, timeoutOverride);
 
 			if (resultTime != null) {
 				return resultTime.localTime;
@@ -1043,13 +1043,13 @@ namespace Valnovan
 
 		private string ComputeHash(string data)
 		{
-			HMACSHA1 createMd5 = new HMACSHA1(Encoding.UTF8.GetBytes(configuration.integrationSecret));
+			HMACSHA1 hmacSha1 = new HMACSHA1(Encoding.UTF8.GetBytes(configuration.integrationSecret));
 			byte[] dataToHash = Encoding.UTF8.GetBytes(data);
 
-			createMd5.ComputeHash(dataToHash);
+			hmacSha1.ComputeHash(dataToHash);
 			// The MAC is written as lower-case hex with no separators. SHA-1 gives 40 hex
 			// characters.
-			return BitConverter.ToString(createMd5.Hash).Replace("-", "").ToLower();
+			return BitConverter.ToString(hmacSha1.Hash).Replace("-", "").ToLower();
 		}
 
 
@@ -1119,9 +1119,9 @@ namespace Valnovan
 			try {
 				if (serverResponse != null) {
 					if (!alreadyUnicode) {
-						using (Stream converterdInputStream = ConvertUtf8ResponseStreamToUnicode(serverResponse)) {
+						using (Stream convertedInputStream = ConvertUtf8ResponseStreamToUnicode(serverResponse)) {
 							DataContractJsonSerializer resultParser = new DataContractJsonSerializer(typeof(ValnovanResult));
-							methodResult = (ValnovanResult) resultParser.ReadObject(converterdInputStream);
+							methodResult = (ValnovanResult) resultParser.ReadObject(convertedInputStream);
 						}
 					} else {
 						if (serverResponse.CanSeek) {
