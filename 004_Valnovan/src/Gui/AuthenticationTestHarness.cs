@@ -309,8 +309,8 @@ namespace Valnovan.Gui
             Util.Logger.globalLogger.Initialize(defaultLoggerConfig);
             Util.Logger.globalLogger.LogProcessInfo();
 
-            AuthenticationTestHarness newClient = new AuthenticationTestHarness();
-            newClient.ShowDialog();
+            AuthenticationTestHarness harnessWindow = new AuthenticationTestHarness();
+            harnessWindow.ShowDialog();
         }
 
         void Click_LoadClipboard(object sender, System.Windows.RoutedEventArgs e)

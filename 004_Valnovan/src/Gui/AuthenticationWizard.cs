@@ -27,10 +27,10 @@ namespace Valnovan.Gui
 			{
 				if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
 				{
-					var iThinkThisIsTheGuiWindowHandle = Util.Gui.GuiThreadInfo.Create();
-					Util.Gui.GetCurrentWindowInfo(out iThinkThisIsTheGuiWindowHandle);
+					var guiThreadInfo = Util.Gui.GuiThreadInfo.Create();
+					Util.Gui.GetCurrentWindowInfo(out guiThreadInfo);
 
-					returnValue = DoShow(iThinkThisIsTheGuiWindowHandle.activeWindowHandle, newConfiguration, null, null, packedUsername, newSourceIp, newPushInfo, newServiceTrustToken);
+					returnValue = DoShow(guiThreadInfo.activeWindowHandle, newConfiguration, null, null, packedUsername, newSourceIp, newPushInfo, newServiceTrustToken);
 				}
 				else throw new ThreadStateException("The current thread must be an STA thread to display the GUI.");
 			}
@@ -49,10 +49,10 @@ namespace Valnovan.Gui
 			{
 				if (Thread.CurrentThread.GetApartmentState() == ApartmentState.STA)
 				{
-					var iThinkThisIsTheGuiWindowHandle = Util.Gui.GuiThreadInfo.Create();
-					Util.Gui.GetCurrentWindowInfo(out iThinkThisIsTheGuiWindowHandle);
+					var guiThreadInfo = Util.Gui.GuiThreadInfo.Create();
+					Util.Gui.GetCurrentWindowInfo(out guiThreadInfo);
 
-					returnValue = DoShow(iThinkThisIsTheGuiWindowHandle.activeWindowHandle, newConfiguration, username, domainName, null, newSourceIp, newPushInfo, newServiceTrustToken);
+					returnValue = DoShow(guiThreadInfo.activeWindowHandle, newConfiguration, username, domainName, null, newSourceIp, newPushInfo, newServiceTrustToken);
 				}
 				else throw new ThreadStateException("The current thread must be an STA thread to display the GUI.");
 			}

@@ -15,8 +15,8 @@ namespace Valnovan.Gui
         AuthenticationWizardWpf wizardWindowWpf;
         AuthenticationWizardForms wizardWindowForms;
         bool enteredDoneState;
-        const int CloseDelay_Cancelled = 500;
-        const int CloseDelay_Normal = 50;
+        const int CloseDelay_Normal = 500;
+        const int CloseDelay_Cancelled = 50;
 
         public AuthenticationWizardUtil(AuthenticationWizardWpf newWizardWindow)
         {
@@ -543,11 +543,11 @@ namespace Valnovan.Gui
                     // which also closes the window when the transaction is already Done.
                     if (!wizardDataModel.transaction.cancelled)
                     {
-                        timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Cancelled);
+                        timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Normal);
                     }
                     else
                     {
-                        timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Normal);
+                        timer.Interval = TimeSpan.FromMilliseconds(CloseDelay_Cancelled);
                     }
                     
                     timer.Tick += (source, args) =>
@@ -564,11 +564,11 @@ namespace Valnovan.Gui
                     System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
                     if (!wizardDataModel.transaction.cancelled)
                     {
-                        timer.Interval = CloseDelay_Cancelled;
+                        timer.Interval = CloseDelay_Normal;
                     }
                     else
                     {
-                        timer.Interval = CloseDelay_Normal;
+                        timer.Interval = CloseDelay_Cancelled;
                     }
                     timer.Tick += (source, args) =>
                     {

@@ -31,7 +31,7 @@ namespace Valnovan.Gui
 			// Handlers are attached before InitializeComponent and the start of the transaction,
 			// so the first status update is not missed.
 			dataModel.transaction.authenticationStatusUpdates.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Transaction_AuthenticationStatusChanged);
-			this.Closed += new EventHandler((EventHandler)delegate(object sender, EventArgs args) { wizardUtil.OnClose(); });
+			this.Closed += new EventHandler(delegate(object sender, EventArgs args) { wizardUtil.OnClose(); });
 			this.DataContext = dataModel;
 
 			// Topmost is set before InitializeComponent, so the window is topmost from its first
