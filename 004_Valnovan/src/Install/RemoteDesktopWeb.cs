@@ -276,25 +276,25 @@ namespace Valnovan.Install
                     traceListeners
                     .FirstOrDefault((ConfigurationElement x) => StringExtensions.StaticEqualsNoCase(x["name"].ToString(), TraceLoggerName));
 
-                ConfigurationElement dltTrace;
+                ConfigurationElement newRdwTrace;
                 if (enableStandardLogging)
                 {
                     // An existing listener is left as it is, so attributes edited by hand survive
                     // a re-enable.
                     if (rdwTrace == null)
                     {
-                        dltTrace = traceListeners.CreateElement();
-                        dltTrace["name"] = TraceLoggerName;
+                        newRdwTrace = traceListeners.CreateElement();
+                        newRdwTrace["name"] = TraceLoggerName;
                         // Creates a daily-rolling file log named RDWeb in the RD Web App_Data
                         // folder. MaxFileSize is in bytes, so 50000000 is about 50 MB.
-                        dltTrace["type"] = "Microsoft.VisualBasic.Logging.FileLogTraceListener, Microsoft.VisualBasic, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a, processorArchitecture=MSIL";
-                        dltTrace["initializeData"] = "FileLogWriter";
-                        dltTrace["BaseFileName"] = "RDWeb";
-                        dltTrace["Location"] = "Custom";
-                        dltTrace["LogFileCreationSchedule"] = "Daily";
-                        dltTrace["MaxFileSize"] = "50000000";
-                        dltTrace["CustomLocation"] = @"\Windows\Web\RDWeb\App_Data";
-                        traceListeners.Add(dltTrace);
+                        newRdwTrace["type"] = "Microsoft.VisualBasic.Logging.FileLogTraceListener, Microsoft.VisualBasic, Version=8.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a, processorArchitecture=MSIL";
+                        newRdwTrace["initializeData"] = "FileLogWriter";
+                        newRdwTrace["BaseFileName"] = "RDWeb";
+                        newRdwTrace["Location"] = "Custom";
+                        newRdwTrace["LogFileCreationSchedule"] = "Daily";
+                        newRdwTrace["MaxFileSize"] = "50000000";
+                        newRdwTrace["CustomLocation"] = @"\Windows\Web\RDWeb\App_Data";
+                        traceListeners.Add(newRdwTrace);
                     }
                 }
                 else
@@ -394,9 +394,9 @@ namespace Valnovan.Install
             {
                 // To avoid a WPP Error
                 FileVersionInfo iisInetsrvW3Wp = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"inetsrv\w3wp.exe"));
-                string wppError = @"C:\Windows\System32\config\systemprofile\AppData\Roaming";
+                string systemProfileRoamingPath = @"C:\Windows\System32\config\systemprofile\AppData\Roaming";
                 string currRelativePath = String.Format(@"Microsoft Corporation\Internet Information Services\{0}", iisInetsrvW3Wp.ProductVersion);
-                string wppErrorPath = Path.Combine(wppError, currRelativePath);
+                string wppErrorPath = Path.Combine(systemProfileRoamingPath, currRelativePath);
 
                 if (!Directory.Exists(currRelativePath))
                 {
